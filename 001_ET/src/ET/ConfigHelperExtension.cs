@@ -1,0 +1,25 @@
+using UnityEngine;
+using System;
+using Object = UnityEngine.Object;
+
+namespace ET
+{
+	public static class ConfigHelperExtension
+	{
+		public static async ETTask<string> GetText(string key, string resName)
+		{
+			try
+			{
+				// Type 2 resolves through ResourcesPath_Config. A loaded asset that is not a
+				// GameObject gives null here. Any failure is rethrown with the key, keeping the
+				// original as the inner exception.
+				GameObject asset = (await Game.Scene.GetComponent<ResourcesComponent>().LoadAssetAsync(2, resName)) as GameObject;
+				return GameObjectHelper.Get<TextAsset>(asset, key).text;
+			}
+			catch (Exception e)
+			{
+				throw new Exception($"load config file fail, key: {key}", e);
+			}
+		}
+	}
+}

@@ -1,0 +1,183 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace ET
+{
+    /// <summary>
+    /// Copies the layer parents from UIRoot, so UIRoot.Awake must already have set Instance.
+    /// </summary>
+    [ObjectSystem]
+    public class  UIComponentAwakeSystem : AwakeSystem<UIComponent>
+    {
+        public override void Awake(UIComponent self)
+        {
+            self.UICamera = UIRoot.Instance.UICamera;
+            self.UIParents[(int)UIParentType.UIBase] = UIRoot.Instance.UIParents[(int)UIParentType.UIBase];
+            self.UIParents[(int)UIParentType.UIModal] = UIRoot.Instance.UIParents[(int)UIParentType.UIModal]; 
+            self.UIParents[(int)UIParentType.UIKeyback] = UIRoot.Instance.UIParents[(int)UIParentType.UIKeyback];
+            self.UIParents[(int)UIParentType.UINone] = UIRoot.Instance.UIParents[(int)UIParentType.UINone]; 
+            self.UIParents[(int)UIParentType.UILobby] = UIRoot.Instance.UIParents[(int)UIParentType.UILobby]; 
+        }
+    }
+
+    public class UIComponent : Entity
+    {
+        public Camera UICamera;
+        public RectTransform[] UIParents = new RectTransform[(int)UIParentType.Max];
+
+        public Dictionary<string, UI> uis = new Dictionary<string, UI>();
+
+        /// <summary>
+        /// uIParentType indexes UIParents. The object needs a Canvas and a RectTransform. Names
+        /// must be unique: a duplicate makes Dictionary.Add throw before the object is reparented.
+        /// </summary>
+        public void Add(UI ui, int uIParentType)
+        {
+            ui.GameObject.GetComponent<Canvas>().worldCamera = UICamera;
+            this.uis.Add(ui.Name, ui);
+            ui.Parent = this;
+            ui.GameObject.name = ui.Name;
+            ui.GameObject.transform.SetParent(UIParents[uIParentType]);
+
+            // Stretches the screen to fill its layer exactly.
+            var rectTransform = ui.GameObject.GetComponent<RectTransform>();
+            rectTransform.anchorMin = Vector2.zero;
+            rectTransform.anchorMax = Vector2.one;
+            rectTransform.sizeDelta = Vector2.zero;
+
+            ui.GameObject.transform.position = Vector3.zero;
+            ui.GameObject.transform.rotation = Quaternion.identity;
+            ui.GameObject.transform.localScale = Vector3.one;
+        }
+
+        /// <summary>
+        /// An unknown name does nothing. The entry is removed before disposal, so the screen is not
+        /// reachable while it is being disposed.
+        /// </summary>
+        public void Remove(string name)
+        {
+            UI ui;
+            if (!this.uis.TryGetValue(name, out ui))
+            {
+                return;
+            }
+            this.uis.Remove(name);
+            ui.Dispose();
+        }
+
+        /// <summary>
+        /// Returns null when no screen has this name.
+        /// </summary>
+        public UI Get(string name)
+        {
+            UI ui = null;
+            this.uis.TryGetValue(name, out ui);
+            return ui;
+        }
+
+        public bool ContainUI(string name)
+        {
+            return uis.ContainsKey(name);
+        }
+
+        /// <summary>
+        /// Only screens directly under the UIBase layer are hidden; other layers keep their state.
+        /// </summary>
+        public void HideAllUI()
+        {
+
+            foreach (KeyValuePair<string, UI> ui in uis)
+            {
+                // Index -1 means the parent is not one of the layers, and the screen is skipped.
+                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+
+
+                var uiParentType = (int)UIParentType.UIBase;
+                if (uiPatentIndex < 0)
+                {
+                    continue;
+                }
+                else if (uiPatentIndex == uiParentType)
+                {
+                    ui.Value.GameObject.SetActive(false);
+                }
+            }
+
+        }
+
+        public void HideUI(string name)
+        {
+            var ui = Get(name);
+            if (ui == null)
+            {
+                return;
+            }
+            ui.GameObject.SetActive(false);
+        }
+
+        public void ShowUI(string name)
+        {
+            var ui = Get(name);
+            if (ui == null)
+            {
+                return;
+            }
+            ui.GameObject.SetActive(true);
+        }
+
+        /// <summary>
+        /// Within the UIBase layer, activates the named screen and hides the rest.
+        /// </summary>
+        public void HideAllUIExceptFor(string name)
+        {
+
+            foreach (KeyValuePair<string, UI> ui in uis)
+            {
+                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+
+                var uiParentType = (int)UIParentType.UIBase;
+                if (uiPatentIndex < 0)
+                {
+                    continue;
+                }
+                else if (uiPatentIndex == uiParentType)
+                {
+                    ui.Value.GameObject.SetActive(ui.Key == name);
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// Within the UIBase layer, shows every screen except the named one, which is hidden.
+        /// </summary>
+        public void ShowAllUIExceptFor(string name)
+        {
+            foreach (KeyValuePair<string, UI> ui in uis)
+            {
+                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+
+                var uiParentType = (int)UIParentType.UIBase;
+                if (uiPatentIndex < 0)
+                {
+                    continue;
+                }
+                else if (uiPatentIndex == uiParentType)
+                {
+                    ui.Value.GameObject.SetActive(ui.Key != name);
+                }
+            }
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+
+            // ToList takes a copy, so disposal does not run while enumerating the dictionary
+            // itself.
+            this.uis.Values.ToList().ForEach(e => e.Dispose());
+            this.uis.Clear();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace ET
+{
+    public interface ITutorial
+    {
+        void RunTutorial(bool useVoice);
+        void CheckFinish();
+    }
+}
