@@ -7,7 +7,7 @@ public static class UITexturePicking
     /// Returns false when the image or texture is missing, the screen point can't be projected, or
     /// it falls outside the rect. uv01 is the source UV after uvRect is applied.
     /// </summary>
-    public static bool TryGetPixel(RawImage rawImage, Vector2 screenPoint, out Vector2Int pixel, out Vector2 uv01)
+    public static bool TryGetPixel(this RawImage rawImage, Vector2 screenPoint, out Vector2Int pixel, out Vector2 uv01)
     {
         pixel = default;
         uv01 = default;

@@ -42,6 +42,11 @@ namespace ET
                 Game.Scene.AddComponent<ResourcesPathComponent>();
                 Game.Scene.AddComponent<SpeechServiceComponent>();
                 Game.Scene.AddComponent<SocketComponent>();
+                Game.Scene.AddComponent<DetectionComponent>();
+                Game.Scene.AddComponent<HttpComponent>();
+                Game.Scene.AddComponent<RtspComponent, ReferenceCollector>(GetComponent<ReferenceCollector>());
+                Game.Scene.AddComponent<RtspMediaPlayerComponent>();
+                Game.Scene.AddComponent<BundleDownloaderComponent>();
                 
                 // 发送开始，加载的事件，该事件开始从Hotfix的Event/Event_InitStartAsync.cs开始执行
                 await Game.EventSystem.PublishAsync(new EventType.InitStartAsync());

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Evvelor.RTSPClient;
+using static Evvelor.RTSPClient;
 
 namespace ET
 {

@@ -147,7 +147,7 @@ namespace ET
                         {
                             decoder.AppendData(buffer, bytesRead);
                             
-                            while (decoder.TryDecode(ref json))
+                            while (decoder.TryDecode(out json))
                             {
                                 Debug.Log($"[TCP] JSON is received: {json}\r\nfrom {client.Client.RemoteEndPoint}");
 

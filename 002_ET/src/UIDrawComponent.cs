@@ -365,7 +365,7 @@ namespace ET
             }
 
             //幀結束後刷新布局
-            Object.FindObjectOfType<Init>().StartCoroutine(WaitForEndOfFrameAndForceRefreshLayout());
+            UnityEngine.Object.FindObjectOfType<Init>().StartCoroutine(WaitForEndOfFrameAndForceRefreshLayout());
         }
 
         private void Drawing(SocketInferenceResult response)

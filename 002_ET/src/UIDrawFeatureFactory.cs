@@ -16,7 +16,7 @@ namespace ET
                 UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UIDraw", go);
                 ui.AddComponent<UIDrawComponent>();
 
-                Game.Scene.GetComponent<UIComponent>().Add(ui, UILayer.UIDrawLayer);
+                Game.Scene.GetComponent<UIComponent>().Add(ui, UIParentType.Feature);
                 return ui;
             }
             catch (Exception e)

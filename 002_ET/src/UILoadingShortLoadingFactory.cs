@@ -16,7 +16,7 @@ namespace ET
 								
 				UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UILoadingShort", go);
 				ui.AddComponent<UILoadingShortComponent>();
-				Game.Scene.GetComponent<UIComponent>().Add(ui, UILayer.UILow);
+				Game.Scene.GetComponent<UIComponent>().Add(ui, UIParentType.Loading);
 				return ui;
 			}
 			catch (Exception e)

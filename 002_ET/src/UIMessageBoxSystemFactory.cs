@@ -16,7 +16,7 @@ namespace ET
 				
 				UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UIMessageBox", go);
 				ui.AddComponent<UIMessageBoxComponent>();
-				Game.Scene.GetComponent<UIComponent>().Add(ui, UILayer.UIPopLayer);
+				Game.Scene.GetComponent<UIComponent>().Add(ui, UIParentType.System);
 				return ui;
 			}
 			catch (Exception e)

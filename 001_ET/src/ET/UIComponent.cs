@@ -13,18 +13,18 @@ namespace ET
         public override void Awake(UIComponent self)
         {
             self.UICamera = UIRoot.Instance.UICamera;
-            self.UIParents[(int)UIParentType.UIBase] = UIRoot.Instance.UIParents[(int)UIParentType.UIBase];
-            self.UIParents[(int)UIParentType.UIModal] = UIRoot.Instance.UIParents[(int)UIParentType.UIModal]; 
-            self.UIParents[(int)UIParentType.UIKeyback] = UIRoot.Instance.UIParents[(int)UIParentType.UIKeyback];
-            self.UIParents[(int)UIParentType.UINone] = UIRoot.Instance.UIParents[(int)UIParentType.UINone]; 
-            self.UIParents[(int)UIParentType.UILobby] = UIRoot.Instance.UIParents[(int)UIParentType.UILobby]; 
+            self.UIParents[(int)UIParentType.Feature] = UIRoot.Instance.UIParents[(int)UIParentType.Feature];
+            self.UIParents[(int)UIParentType.Teach] = UIRoot.Instance.UIParents[(int)UIParentType.Teach]; 
+            self.UIParents[(int)UIParentType.Loading] = UIRoot.Instance.UIParents[(int)UIParentType.Loading];
+            self.UIParents[(int)UIParentType.System] = UIRoot.Instance.UIParents[(int)UIParentType.System]; 
+            self.UIParents[(int)UIParentType.Debug] = UIRoot.Instance.UIParents[(int)UIParentType.Debug]; 
         }
     }
 
     public class UIComponent : Entity
     {
         public Camera UICamera;
-        public RectTransform[] UIParents = new RectTransform[(int)UIParentType.Max];
+        public RectTransform[] UIParents = new RectTransform[(int)UIParentType.Count];
 
         public Dictionary<string, UI> uis = new Dictionary<string, UI>();
 
@@ -93,7 +93,7 @@ namespace ET
                 var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
 
-                var uiParentType = (int)UIParentType.UIBase;
+                var uiParentType = (int)UIParentType.Feature;
                 if (uiPatentIndex < 0)
                 {
                     continue;
@@ -136,7 +136,7 @@ namespace ET
             {
                 var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
-                var uiParentType = (int)UIParentType.UIBase;
+                var uiParentType = (int)UIParentType.Feature;
                 if (uiPatentIndex < 0)
                 {
                     continue;
@@ -158,7 +158,7 @@ namespace ET
             {
                 var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
-                var uiParentType = (int)UIParentType.UIBase;
+                var uiParentType = (int)UIParentType.Feature;
                 if (uiPatentIndex < 0)
                 {
                     continue;

@@ -36,7 +36,7 @@ namespace ET
                 return go;
             }
 
-            var newGo = Object.Instantiate(_prefab, _parent);
+            var newGo = UnityEngine.Object.Instantiate(_prefab, _parent);
             newGo.SetActive(true);
             _pool.Add(newGo); // 添加到池中
             _activeCount++;
@@ -63,7 +63,7 @@ namespace ET
         {
             foreach (var go in _pool)
             {
-                Object.Destroy(go);
+                UnityEngine.Object.Destroy(go);
             }
             _pool.Clear();
             _activeCount = 0;

@@ -303,7 +303,7 @@ namespace Evvelor.H264DecoderLib
         /// </summary>
         /// <param name="decoderId">Unique decoder channel ID that will be associated with this specific decoder instance</param>
         /// <param name="success">True if initialize succeeded, false otherwise to destroy the instance.</param>
-        internal void Init(byte decoderId, out bool success, DecoderConfiguration config = null)
+        internal unsafe void Init(byte decoderId, out bool success, DecoderConfiguration config = null)
         {
             m_decoderId = decoderId;     
             m_initFine = false;

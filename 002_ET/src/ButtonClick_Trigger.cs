@@ -1,0 +1,8 @@
+using UnityEngine.UI;
+
+namespace ET
+{
+    public class ButtonClick_Trigger : Button
+    {
+    }
+}

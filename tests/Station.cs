@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ET
+{
+    /// <summary>The program, started once through the example's start code and driven frame by frame.</summary>
+    public static class Station
+    {
+        private static bool started;
+
+        public static void Start()
+        {
+            if (started) return;
+            started = true;
+            StartScene.Create();
+            Assert.True(RunUntil(() => Game.Scene.GetComponent<UIComponent>()?.Get(UIType.UIDraw) != null));
+            Frames(2);
+        }
+
+        /// <summary>Runs frames until the condition holds or the time is up; returns the condition.</summary>
+        public static bool RunUntil(Func<bool> condition, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) return false;
+                PlayerLoop.RunFrame();
+                System.Threading.Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) PlayerLoop.RunFrame();
+        }
+    }
+}
