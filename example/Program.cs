@@ -10,7 +10,8 @@ namespace ET
     /// <summary>
     /// Starts the program as Unity's player would: the start scene, then the player loop at about
     /// 60 frames a second until standard input closes or the program is interrupted, then quits.
-    /// Each line of standard input goes to the in-game debug console.
+    /// Each line of standard input, one a frame, goes to the stand-in's input device and screen
+    /// (click, type, mouse, screen) or else to the in-game debug console.
     /// </summary>
     public static class Program
     {
@@ -28,9 +29,9 @@ namespace ET
 
             StartScene.Create();
             var frame = Stopwatch.StartNew();
-            while (!quit.IsSet)
+            while (!quit.IsSet || lines.Count > 0)
             {
-                while (lines.TryTake(out string line))
+                if (lines.TryTake(out string line) && !Device.Run(line))
                 {
                     UnityEngine.Object.FindObjectsOfType<DebugLogManager>(true)[0].Type(line);
                 }

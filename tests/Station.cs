@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -12,8 +13,10 @@ namespace ET
     {
         private static bool started;
 
+        /// <summary>The test thread is the program's main thread: awaits come back to it as Init arranges.</summary>
         public static void Start()
         {
+            SynchronizationContext.SetSynchronizationContext(ThreadSynchronizationContext.Instance);
             if (started) return;
             started = true;
             StartScene.Create();
@@ -24,12 +27,13 @@ namespace ET
         /// <summary>Runs frames until the condition holds or the time is up; returns the condition.</summary>
         public static bool RunUntil(Func<bool> condition, double seconds = 10)
         {
+            SynchronizationContext.SetSynchronizationContext(ThreadSynchronizationContext.Instance);
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
                 if (clock.Elapsed.TotalSeconds > seconds) return false;
                 PlayerLoop.RunFrame();
-                System.Threading.Thread.Sleep(5);
+                Thread.Sleep(5);
             }
             return true;
         }

@@ -117,9 +117,7 @@ namespace ET
             _udpClient = new UdpClient();
             // 改用動態綁定端口
             _udpRemote = new IPEndPoint(IPAddress.Parse(config.remoteUdpHostName), UcpPort);
-            // Connect fixes the default destination, which is what lets SendAsync be called
-            // without an endpoint.
-            _udpClient.Connect(_udpRemote);
+            // Not connected: on a connected socket, a packet that finds no listener makes the next send fail.
 
             Debug.Log("initialized udp");
         }
@@ -199,7 +197,7 @@ namespace ET
                 Debug.Log($"[UDP] sending JSON: {jsonString}");
 
                 // 發送封包
-                await _udpClient.SendAsync(bytes, bytes.Length);
+                await _udpClient.SendAsync(bytes, bytes.Length, _udpRemote);
 
                 Debug.Log($"[UDP] JSON is sent successfully to {_udpRemote.Address}:{_udpRemote.Port}");
             }
