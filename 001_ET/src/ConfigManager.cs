@@ -107,7 +107,9 @@ public static class ConfigManager
         if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(filter))
             return;
 
-        // Calling StartWatch again replaces the previous watcher.
+        // Calling StartWatch again replaces the previous watcher. Subscribers touch the scene, so
+        // they run on the thread that started the watch (its context is pumped each frame).
+        var context = System.Threading.SynchronizationContext.Current;
         _watcher?.Dispose();
         _watcher = new FileSystemWatcher(folder, filter)
         {
@@ -115,8 +117,7 @@ public static class ConfigManager
             EnableRaisingEvents = true
         };
 
-        // This runs on a thread-pool thread, so OnConfigLoaded subscribers run there with the lock
-        // held. Save's own writes also trigger a reload.
+        // This runs on a thread-pool thread. Save's own writes also trigger a reload.
         _watcher.Changed += (_, __) =>
         {
             try
@@ -130,8 +131,11 @@ public static class ConfigManager
                     if (loaded != null)
                     {
                         _cached = loaded;
-                        OnConfigLoaded?.Invoke(_cached);
-                        Debug.Log("[Config] Reloaded due to file change.");
+                        context.Post(_ =>
+                        {
+                            OnConfigLoaded?.Invoke(loaded);
+                            Debug.Log("[Config] Reloaded due to file change.");
+                        }, null);
                     }
                 }
             }

@@ -58,12 +58,14 @@ namespace IngameDebugConsole
         }
     }
 
-    /// <summary>The console's object: a line typed into it runs while the object is active.</summary>
+    /// <summary>The console's object: a line typed into it is echoed in the log and runs while the object is active.</summary>
     public class DebugLogManager : MonoBehaviour
     {
         public void Type(string line)
         {
-            if (this.isActiveAndEnabled) DebugLogConsole.ExecuteCommand(line);
+            if (!this.isActiveAndEnabled) return;
+            Debug.Log($"> {line}");
+            DebugLogConsole.ExecuteCommand(line);
         }
     }
 }
