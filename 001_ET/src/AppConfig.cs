@@ -9,6 +9,7 @@ public class AppConfig
     public int version = 1;
     public bool enableVerboseLog = true;
     public string remoteUdpHostName = "127.0.0.1";
+    public string serverUrl = "https://203.0.113.10:5000/";
     public float waringFramePixelThickness = 10f;
    public float waringFrameBlinkSpeed = 1f;
    public bool isWaringFrameBlink = true;

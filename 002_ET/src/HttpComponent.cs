@@ -32,7 +32,7 @@ namespace ET
     public class HttpComponent: Entity
     {
         //constant variables
-        private const string ServerUrl = "https://203.0.113.10:5000/";
+        private static string ServerUrl => ConfigManager.LoadOrCreate().serverUrl;
 
         /// <summary>
         /// Path.Combine adds no separator when ServerUrl ends with '/', so each URL is ServerUrl
