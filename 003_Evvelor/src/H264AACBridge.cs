@@ -546,7 +546,7 @@ namespace Evvelor
             {
                 try
                 {
-                    m_h264Writer = new BinaryWriter(File.OpenWrite(h264file));
+                    m_h264Writer = new BinaryWriter(File.Create(h264file));
                 }
                 catch
                 {
@@ -558,7 +558,7 @@ namespace Evvelor
             {
                 try
                 {
-                    m_aacWriter = new BinaryWriter(File.OpenWrite(aacfile));
+                    m_aacWriter = new BinaryWriter(File.Create(aacfile));
                 }
                 catch
                 {

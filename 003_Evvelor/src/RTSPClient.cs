@@ -91,8 +91,7 @@ namespace Evvelor
                     channel += 2;
                     if (m_session == null)
                     {
-                        string[] session = setup["Session"].Split(';');
-                        m_session = session[0].Trim();
+                        m_session = setup["Session"].Split(';')[0].Trim();
                         var timeout = Regex.Match(setup["Session"], @"timeout=(\d+)");
                         if (timeout.Success) m_timeout = int.Parse(timeout.Groups[1].Value);
                     }

@@ -27,7 +27,7 @@ namespace UnityEngine
             this.isAsset = isAsset;
             this.transform = new Transform();
             this.Attach(this.transform);
-            if (!isAsset) SceneObjects.Add(this);
+            if (!isAsset) lock (SceneObjects) SceneObjects.Add(this);
         }
 
         public GameObject gameObject => this;
@@ -120,7 +120,7 @@ namespace UnityEngine
             foreach (Component c in this.components.ToArray()) PlayerLoop.Destroyed(c, was);
             this.transform.Link(null);
             foreach (Component c in this.components) c.destroyed = true;
-            SceneObjects.Remove(this);
+            lock (SceneObjects) SceneObjects.Remove(this);
             base.DestroyNow();
         }
 

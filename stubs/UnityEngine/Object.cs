@@ -41,7 +41,9 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
         {
             var found = new List<T>();
-            foreach (GameObject go in GameObject.SceneObjects.ToArray())
+            GameObject[] all;
+            lock (GameObject.SceneObjects) all = GameObject.SceneObjects.ToArray();
+            foreach (GameObject go in all)
             {
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (go is T g) found.Add(g);

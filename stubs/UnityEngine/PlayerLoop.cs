@@ -78,7 +78,7 @@ namespace UnityEngine
     {
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly ConcurrentDictionary<(Type, string), MethodInfo> messages = new ConcurrentDictionary<(Type, string), MethodInfo>();
 
         /// <summary>Runs the action on the main thread at the start of the next frame.</summary>
         public static void Post(Action action) => posted.Enqueue(action);
@@ -110,10 +110,12 @@ namespace UnityEngine
         /// <summary>Quits as Unity does: every behaviour gets OnApplicationQuit.</summary>
         public static void Quit()
         {
-            foreach (MonoBehaviour b in behaviours.ToArray()) Send(b, "OnApplicationQuit");
+            MonoBehaviour[] all;
+            lock (behaviours) all = behaviours.ToArray();
+            foreach (MonoBehaviour b in all) Send(b, "OnApplicationQuit");
         }
 
-        private static MonoBehaviour[] Live() => behaviours.Where(b => b.isActiveAndEnabled).ToArray();
+        private static MonoBehaviour[] Live() { lock (behaviours) return behaviours.Where(b => b.isActiveAndEnabled).ToArray(); }
 
         private static void ResumeCoroutines(bool endOfFrame)
         {
@@ -149,7 +151,7 @@ namespace UnityEngine
             if (!b.awoken)
             {
                 b.awoken = true;
-                behaviours.Add(b);
+                lock (behaviours) behaviours.Add(b);
                 Send(b, "Awake");
             }
             if (b.enabled && !b.enableCalled && b.gameObject.activeInHierarchy)
@@ -198,13 +200,15 @@ namespace UnityEngine
             if (!(c is MonoBehaviour b)) return;
             Disable(b);
             if (b.awoken) Send(b, "OnDestroy");
-            behaviours.Remove(b);
+            lock (behaviours) behaviours.Remove(b);
         }
 
         /// <summary>Destroys the objects of the scene being replaced, keeping DontDestroyOnLoad ones.</summary>
         internal static void UnloadSceneObjects()
         {
-            foreach (GameObject go in GameObject.SceneObjects.ToArray())
+            GameObject[] all;
+            lock (GameObject.SceneObjects) all = GameObject.SceneObjects.ToArray();
+            foreach (GameObject go in all)
             {
                 if (go.transform.parent == null && !go.dontDestroyOnLoad) Object.Destroy(go);
             }
@@ -256,6 +260,7 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
     }
 
     public static class Input

@@ -48,6 +48,7 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite;
+        public SpriteRenderer() { this.sharedMaterial = new Material((Shader)null) { name = "Sprites-Default" }; }
     }
 
     public class Shader : Object

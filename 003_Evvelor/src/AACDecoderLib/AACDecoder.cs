@@ -59,6 +59,7 @@ namespace Evvelor.AACDecoderLib
 
         internal bool m_hasCallback;
         internal AACDecoder.StreamFormatChangedCallback m_callback;
+        internal static readonly StreamFormatChangedCallback m_internalCallback = InternalCallbackDelegate; // kept alive while native code holds it
         
         internal bool m_initFine;
         internal NativeArray<byte> m_sourceArray;
@@ -131,7 +132,7 @@ namespace Evvelor.AACDecoderLib
             {
                 InternalCallbackHelper.Instance.m_callbackDictionary[this.m_decoderId] = callback;
 
-                if (!AACDecoder_registerCallbackImpl(this.m_decoderId, new StreamFormatChangedCallback(InternalCallbackDelegate)))
+                if (!AACDecoder_registerCallbackImpl(this.m_decoderId, m_internalCallback))
                 {
                     UnityEngine.Debug.LogError("AACDecoder: registering internal callback failed!");
                     return false;

@@ -241,6 +241,7 @@ namespace Evvelor.H264DecoderLib
         internal bool m_hasCallback = false;
         internal bool m_initFine = false;
         internal StreamFormatChangedCallback m_callback;
+        internal static readonly StreamFormatChangedCallback m_internalCallback = InternalCallbackDelegate; // kept alive while native code holds it
         public StreamFormatChangedNotifyCallback m_streamFormatChangedNotifyCallback = null;
 
         internal sealed class InternalCallbackHelper
@@ -427,7 +428,7 @@ namespace Evvelor.H264DecoderLib
             else
             {
                 H264Decoder.InternalCallbackHelper.Instance.m_callbackDictionary[this.m_decoderId] = callback;
-                if (!H264Decoder_registerCallbackImpl(m_decoderId, H264Decoder.InternalCallbackDelegate))
+                if (!H264Decoder_registerCallbackImpl(m_decoderId, m_internalCallback))
                 {
                     Debug.LogError("H264Decoder: registering internal callback failed!");
                     return false;
