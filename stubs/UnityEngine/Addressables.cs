@@ -2,13 +2,18 @@
 // file in the data folder (Application.dataPath), with its extension telling the asset type:
 // .prefab (a JSON GameObject tree), .txt/.json/.bytes (TextAsset), .png/.jpg (Texture2D),
 // .manifest (AssetBundleManifest, JSON {bundle: [dependencies]}). An asset bundle is a zip of such
-// files. Scenes are not written: loading a scene makes an empty one. Operations complete on the
+// files. Scenes are not written: loading a scene makes an empty one. Remote content: the data
+// folder's catalog.json {"remote": folder} names the remote folder, whose catalog.json is
+// {label: [file names]}; the local cache is the data folder's Cache folder (its catalog.json is the
+// last updated remote catalog; a file is to download when its cached copy is missing or differs).
+// Assets are found by address in the data folder, then in the cache. Operations complete on the
 // next frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine.ResourceManagement.AsyncOperations;
@@ -34,10 +39,11 @@ namespace UnityEngine
             return asset;
         }
 
-        /// <summary>The file in the data folder whose name without extension is the address.</summary>
-        internal static string Find(string address) => Directory.Exists(Application.dataPath)
-            ? Directory.GetFiles(Application.dataPath).FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), address, StringComparison.OrdinalIgnoreCase))
-            : null;
+        /// <summary>The file in the data folder or the cache whose name without extension is the address.</summary>
+        internal static string Find(string address) => new[] { Application.dataPath, Cache }.Where(Directory.Exists).SelectMany(Directory.GetFiles)
+            .FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), address, StringComparison.OrdinalIgnoreCase));
+
+        internal static string Cache => Path.Combine(Application.dataPath, "Cache");
     }
 
     public class AssetBundleManifest : Object
@@ -198,7 +204,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public Exception OperationException => this.op.OperationException;
         public bool IsValid() => this.op != null && !this.op.Released;
         public DownloadStatus GetDownloadStatus() => this.op.Download();
-        public Task<TObject> Task => this.op.Task.ContinueWith(t => (TObject)t.Result, TaskContinuationOptions.ExecuteSynchronously);
+        public Task<TObject> Task => this.op.Task.ContinueWith(t => (TObject)t.GetAwaiter().GetResult(), TaskContinuationOptions.ExecuteSynchronously);
         public event Action<AsyncOperationHandle<TObject>> Completed { add { AsyncOperationHandle<TObject> h = this; this.op.OnCompleted(() => value(h)); } remove { } }
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle { op = h.op };
     }
@@ -257,11 +263,64 @@ namespace UnityEngine.AddressableAssets
             return scene;
         });
 
-        public static AsyncOperationHandle<IResourceLocator> InitializeAsync() => throw new NotSupportedException();
-        public static AsyncOperationHandle<List<string>> CheckForCatalogUpdates(bool autoReleaseHandle = true) => throw new NotSupportedException();
-        public static AsyncOperationHandle<List<IResourceLocator>> UpdateCatalogs(IEnumerable<string> catalogs = null, bool autoReleaseHandle = true) => throw new NotSupportedException();
-        public static AsyncOperationHandle<long> GetDownloadSizeAsync(object key) => throw new NotSupportedException();
-        public static AsyncOperationHandle DownloadDependenciesAsync(object key, bool autoReleaseHandle = false) => throw new NotSupportedException();
+        private sealed class Locator : IResourceLocator { }
+
+        private static string RemoteFolder => JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Application.dataPath, "catalog.json")))["remote"];
+
+        /// <summary>The files of the label, from the cached catalog, whose cached copy is missing or differs from the remote one.</summary>
+        private static List<(string from, string to)> Pending(object key)
+        {
+            var labels = JsonConvert.DeserializeObject<Dictionary<string, string[]>>(File.ReadAllText(Path.Combine(Assets.Cache, "catalog.json")));
+            if (!labels.TryGetValue(key.ToString(), out string[] files)) throw new InvalidKeyException(key);
+            string remote = RemoteFolder;
+            return files.Select(f => (Path.Combine(remote, f), Path.Combine(Assets.Cache, f)))
+                .Where(p => !File.Exists(p.Item2) || !File.ReadAllBytes(p.Item2).SequenceEqual(File.ReadAllBytes(p.Item1))).ToList();
+        }
+
+        public static AsyncOperationHandle<IResourceLocator> InitializeAsync() => Handle<IResourceLocator>(() => Directory.Exists(RemoteFolder) ? new Locator() : throw new DirectoryNotFoundException(RemoteFolder));
+
+        /// <summary>The remote catalog when it differs from the cached one.</summary>
+        public static AsyncOperationHandle<List<string>> CheckForCatalogUpdates(bool autoReleaseHandle = true) => Handle<List<string>>(() =>
+        {
+            string remote = Path.Combine(RemoteFolder, "catalog.json"), cached = Path.Combine(Assets.Cache, "catalog.json");
+            return File.Exists(cached) && File.ReadAllText(cached) == File.ReadAllText(remote) ? new List<string>() : new List<string> { remote };
+        });
+
+        public static AsyncOperationHandle<List<IResourceLocator>> UpdateCatalogs(IEnumerable<string> catalogs = null, bool autoReleaseHandle = true) => Handle<List<IResourceLocator>>(() =>
+        {
+            Directory.CreateDirectory(Assets.Cache);
+            foreach (string catalog in catalogs) File.Copy(catalog, Path.Combine(Assets.Cache, "catalog.json"), true);
+            return catalogs.Select(c => (IResourceLocator)new Locator()).ToList();
+        });
+
+        public static AsyncOperationHandle<long> GetDownloadSizeAsync(object key) => Handle<long>(() => Pending(key).Sum(p => new FileInfo(p.from).Length));
+
+        /// <summary>Copies the label's pending files into the cache on a background task, counting the bytes copied.</summary>
+        public static AsyncOperationHandle DownloadDependenciesAsync(object key, bool autoReleaseHandle = false)
+        {
+            var op = new Operation();
+            List<(string from, string to)> pending;
+            Exception error = null;
+            try { pending = Pending(key); } catch (Exception e) { error = e; pending = new List<(string, string)>(); }
+            long total = pending.Sum(p => new FileInfo(p.from).Length), copied = 0;
+            op.Download = () => new DownloadStatus { TotalBytes = total, DownloadedBytes = Interlocked.Read(ref copied), IsDone = op.IsDone };
+            Task.Run(() =>
+            {
+                if (error != null) throw error;
+                var buffer = new byte[65536];
+                foreach ((string from, string to) in pending)
+                {
+                    using FileStream source = File.OpenRead(from), target = File.Create(to);
+                    int n;
+                    while ((n = source.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        target.Write(buffer, 0, n);
+                        Interlocked.Add(ref copied, n);
+                    }
+                }
+            }).ContinueWith(t => PlayerLoop.Post(() => op.Complete(null, t.Exception?.InnerException)));
+            return new AsyncOperationHandle { op = op };
+        }
     }
 
     public class InvalidKeyException : Exception
