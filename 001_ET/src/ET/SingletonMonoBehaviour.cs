@@ -36,7 +36,7 @@ namespace ET
 	    
 	    protected virtual void Awake()
 	    {
-		    if (_instance == null)
+		    if (_instance == null || _instance == this)
 		    {
 			    _instance = this as T;
 			    InitializeSingleton();
@@ -52,7 +52,8 @@ namespace ET
 	    
 	    protected virtual void OnDestroy()
 	    {
-		    _instance = null;
+		    if (_instance == this)
+			    _instance = null;
 	    }
 	    
 	    private static void InitializeSingleton()
