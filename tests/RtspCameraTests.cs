@@ -80,7 +80,7 @@ namespace ET
                     player = ((ListComponentDisposeChildren<RtspVideo>)Field(rtsp, "_videoList")).List[0];
                     Assert.True(Station.RunUntil(() => (texture = video.GetComponent<Renderer>().material.mainTexture) != null));
                     var clock = Stopwatch.StartNew();
-                    Assert.True(Station.RunUntil(() => Field(detection, "_texture") == texture, 8));
+                    Assert.True(Station.RunUntil(() => ReferenceEquals(Field(detection, "_texture"), texture), 8));
                     Assert.InRange(clock.Elapsed.TotalSeconds, 4.9, 6);
                 });
                 Assert.Contains(url, log);

@@ -34,7 +34,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Prefab.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Prefab.Clone(original, parent);
-        public static Object Instantiate(Object original) => Prefab.Clone(original, null);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();

@@ -22,8 +22,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-
-        public void StopAllCoroutines() => this.coroutines.Clear();
     }
 
     public class YieldInstruction { }

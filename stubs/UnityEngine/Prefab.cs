@@ -118,7 +118,7 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(object)) continue;
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(object)) continue;
                         if (f.IsPublic || f.IsDefined(typeof(SerializeField))) yield return f;
                     }
                 }
