@@ -18,14 +18,14 @@ namespace ET
 {
     public class RtspCameraTests
     {
-        // A 2 s 320x240 H.264 + AAC (44.1 kHz mono) clip made with ffmpeg, as .mp4 and as raw .h264/.aac.
+        // A 2 s 320x240 H.264 + AAC (44.1 kHz mono) clip made with ffmpeg, yellow above magenta, a key frame every 5, as .mp4 and as raw .h264/.aac.
         private static readonly string Clips = MakeClips();
 
         private static string MakeClips()
         {
             string dir = Directory.CreateTempSubdirectory("rtsp-camera-").FullName;
-            Run("ffmpeg", "-v error -y -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440:sample_rate=44100 -t 2 " +
-                "-c:v libx264 -profile:v baseline -pix_fmt yuv420p -g 25 -c:a aac -b:a 64k -ac 1 clip.mp4", dir);
+            Run("ffmpeg", "-v error -y -f lavfi -i color=yellow:320x120:25[a];color=magenta:320x120:25[b];[a][b]vstack[out0] -f lavfi -i sine=frequency=440:sample_rate=44100 -t 2 " +
+                "-c:v libx264 -profile:v baseline -pix_fmt yuv420p -g 5 -c:a aac -b:a 64k -ac 1 clip.mp4", dir);
             Run("ffmpeg", "-v error -y -i clip.mp4 -map 0:v -c copy clip.h264 -map 0:a -c copy clip.aac", dir);
             return dir;
         }
@@ -87,6 +87,12 @@ namespace ET
                 Assert.Contains("Bridge started!", log);
                 Assert.Contains("width:320 height:240", log);
                 Assert.Equal((320, 240), (texture.width, texture.height));
+                // the decoded picture, upright: yellow on top, magenta below
+                using (var png = SkiaSharp.SKBitmap.Decode(((Texture2D)texture).EncodeToPNG()))
+                {
+                    SkiaSharp.SKColor top = png.GetPixel(160, 60), bottom = png.GetPixel(160, 180);
+                    Assert.True(top.Red > 200 && top.Green > 200 && top.Blue < 60 && bottom.Red > 200 && bottom.Green < 60 && bottom.Blue > 200, $"{top} above {bottom}");
+                }
                 Assert.Equal(new Vector3(scale.x, scale.y, scale.x * 0.75f), video.transform.localScale);
 
                 var client = (RTSPClient)Field(player, "_rtspClient");
@@ -159,7 +165,8 @@ namespace ET
 
                 bridge.Received_RTCMTime(true, 0, 1, DateTime.UtcNow);
                 bridge.Received_RTCMTime(false, 0, 1, DateTime.UtcNow);
-                for (int i = 5; i < 10; i++) bridge.FixedTimeUpdate(i);
+                // the sync drops the first frame after it: the picture comes from the next key frame, NAL unit 10
+                for (int i = 5; i < 14; i++) bridge.FixedTimeUpdate(i);
                 Assert.True(Station.RunUntil(() => renderer.material.mainTexture != null));
             });
             Assert.Equal((320, 240), (renderer.material.mainTexture.width, renderer.material.mainTexture.height));

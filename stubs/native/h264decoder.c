@@ -1,11 +1,16 @@
 /* Stand-in for the native h264decoder library (the platform video decoder plugin behind
-   Evvelor.H264DecoderLib.H264Decoder). It keeps each decoder's state, reads the SPS of the Annex-B
-   frames committed to it and reports the picture size as TextureInfo JSON (UTF-16) through the
-   registered callback when a size first appears or changes. It decodes no pixels: its render event
-   does nothing. */
+   Evvelor.H264DecoderLib.H264Decoder). It hands the Annex-B frames committed to it on to libavcodec
+   (H.264, or H.265 when the configuration asks for it), reports the decoded picture size as
+   TextureInfo JSON (UTF-16) through the registered callback when a size first appears or changes,
+   and on the render event writes the latest picture, made BGRA by libswscale, into the texture
+   given for it when the sizes match, rows bottom-up as Unity keeps a texture. */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <libavcodec/avcodec.h>
+#include <libswscale/swscale.h>
 
 typedef void (*format_callback)(uint8_t *decoderId, const uint16_t *msg);
 
@@ -13,124 +18,68 @@ typedef struct
 {
     int started;
     format_callback callback;
-    void *texture;
-    int width, height;
+    uint8_t *texture;
+    int textureWidth, textureHeight;
+    int width, height; /* the size reported */
+    AVCodecContext *codec;
+    AVPacket *packet;
+    AVFrame *frame;
+    struct SwsContext *scaler;
+    uint8_t *picture; /* the latest picture, BGRA, top row first */
+    int fresh;
 } decoder;
 
 static decoder decoders[256];
+/* frames come on the stream's thread, render events and textures on the main thread */
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
-typedef struct
+/* the UTF-16 text as ASCII */
+static void narrow(const uint16_t *text, char *out, size_t size)
 {
-    const uint8_t *p;
-    size_t len, bit;
-} bits;
-
-static uint32_t u(bits *b, int n)
-{
-    uint32_t v = 0;
-    for (; n > 0; n--, b->bit++)
-        v = v << 1 | (b->bit < b->len * 8 ? (b->p[b->bit >> 3] >> (7 - (b->bit & 7))) & 1 : 0);
-    return v;
+    size_t i = 0;
+    for (; text && text[i] && i + 1 < size; i++) out[i] = (char)text[i];
+    out[i] = 0;
 }
 
-static uint32_t ue(bits *b)
+static int json_int(const char *json, const char *key)
 {
-    int zeros = 0;
-    while (!u(b, 1) && zeros < 31)
-        zeros++;
-    return (1u << zeros) - 1 + u(b, zeros);
+    const char *p = strstr(json, key);
+    return p ? atoi(p + strlen(key)) : 0;
 }
 
-static int32_t se(bits *b)
+static void release(decoder *d)
 {
-    uint32_t k = ue(b);
-    return k & 1 ? (int32_t)((k + 1) / 2) : -(int32_t)(k / 2);
-}
-
-/* nal: one SPS NAL unit without start code; returns 1 and the cropped size when it parses */
-static int parse_sps(const uint8_t *nal, size_t n, int *width, int *height)
-{
-    uint8_t rbsp[4096];
-    size_t len = 0;
-    int zeros = 0;
-    for (size_t i = 1; i < n && len < sizeof rbsp; i++)
-    {
-        if (zeros >= 2 && nal[i] == 3) { zeros = 0; continue; } /* emulation prevention byte */
-        rbsp[len++] = nal[i];
-        zeros = nal[i] == 0 ? zeros + 1 : 0;
-    }
-    bits b = { rbsp, len, 0 };
-    uint32_t profile = u(&b, 8);
-    u(&b, 16); /* constraint flags, level */
-    ue(&b);    /* seq_parameter_set_id */
-    uint32_t chroma = 1, separate = 0;
-    if (profile == 100 || profile == 110 || profile == 122 || profile == 244 || profile == 44 || profile == 83 ||
-        profile == 86 || profile == 118 || profile == 128 || profile == 138 || profile == 139 || profile == 134 || profile == 135)
-    {
-        chroma = ue(&b);
-        if (chroma == 3) separate = u(&b, 1);
-        ue(&b); ue(&b); u(&b, 1); /* bit depths, qpprime_y_zero_transform_bypass */
-        if (u(&b, 1))             /* seq_scaling_matrix_present */
-            for (int i = 0; i < (chroma != 3 ? 8 : 12); i++)
-                if (u(&b, 1))
-                    for (int j = 0, last = 8, next = 8; j < (i < 6 ? 16 : 64); j++)
-                    {
-                        if (next) next = (last + se(&b) + 256) % 256;
-                        if (next) last = next;
-                    }
-    }
-    ue(&b); /* log2_max_frame_num_minus4 */
-    uint32_t poc = ue(&b);
-    if (poc == 0)
-        ue(&b);
-    else if (poc == 1)
-    {
-        u(&b, 1); se(&b); se(&b);
-        for (uint32_t i = ue(&b); i > 0; i--) se(&b);
-    }
-    ue(&b); u(&b, 1); /* max_num_ref_frames, gaps_in_frame_num_allowed */
-    uint32_t widthMbs = ue(&b) + 1, heightMapUnits = ue(&b) + 1, frameMbsOnly = u(&b, 1);
-    if (!frameMbsOnly) u(&b, 1);
-    u(&b, 1); /* direct_8x8_inference */
-    uint32_t left = 0, right = 0, top = 0, bottom = 0;
-    if (u(&b, 1))
-    {
-        left = ue(&b); right = ue(&b); top = ue(&b); bottom = ue(&b);
-    }
-    if (b.bit > len * 8) return 0;
-    int chromaArrayType = separate ? 0 : (int)chroma;
-    int cropX = chromaArrayType == 1 || chromaArrayType == 2 ? 2 : 1;
-    int cropY = (chromaArrayType == 1 ? 2 : 1) * (2 - (int)frameMbsOnly);
-    *width = (int)widthMbs * 16 - cropX * (int)(left + right);
-    *height = (2 - (int)frameMbsOnly) * (int)heightMapUnits * 16 - cropY * (int)(top + bottom);
-    return *width > 0 && *height > 0;
-}
-
-static void report_size(uint8_t decoderId, int width, int height)
-{
-    decoder *d = &decoders[decoderId];
-    if (width == d->width && height == d->height) return;
-    d->width = width;
-    d->height = height;
-    if (!d->callback) return;
-    char text[128];
-    uint16_t msg[128];
-    int n = snprintf(text, sizeof text, "{\"width\":%d,\"height\":%d,\"format\":0}", width, height);
-    for (int i = 0; i <= n; i++) msg[i] = (uint8_t)text[i];
-    uint8_t id = decoderId;
-    d->callback(&id, msg);
+    avcodec_free_context(&d->codec);
+    av_packet_free(&d->packet);
+    av_frame_free(&d->frame);
+    sws_freeContext(d->scaler);
+    free(d->picture);
+    memset(d, 0, sizeof(decoder));
 }
 
 int H264Decoder_start(uint8_t decoderId, const uint16_t *configString)
 {
-    memset(&decoders[decoderId], 0, sizeof(decoder));
-    decoders[decoderId].started = 1;
-    return 1;
+    char config[512];
+    narrow(configString, config, sizeof config);
+    pthread_mutex_lock(&lock);
+    decoder *d = &decoders[decoderId];
+    release(d);
+    d->codec = avcodec_alloc_context3(avcodec_find_decoder(strstr(config, "\"isH265\":true") ? AV_CODEC_ID_HEVC : AV_CODEC_ID_H264));
+    d->packet = av_packet_alloc();
+    d->frame = av_frame_alloc();
+    if (d->codec) d->codec->flags2 |= AV_CODEC_FLAG2_CHUNKS; /* a commit may hold one NAL unit of a frame */
+    d->started = d->codec && d->packet && d->frame && avcodec_open2(d->codec, NULL, NULL) == 0;
+    if (!d->started) release(d);
+    int started = d->started;
+    pthread_mutex_unlock(&lock);
+    return started;
 }
 
 void H264Decoder_stop(uint8_t decoderId)
 {
-    memset(&decoders[decoderId], 0, sizeof(decoder));
+    pthread_mutex_lock(&lock);
+    release(&decoders[decoderId]);
+    pthread_mutex_unlock(&lock);
 }
 
 int H264Decoder_registerCallback(uint8_t decoderId, format_callback callback)
@@ -147,30 +96,84 @@ int H264Decoder_unregisterCallback(uint8_t decoderId)
 
 int H264Decoder_setNativeTexturePointer(uint8_t decoderId, void *texturePointer, const uint16_t *textureInfo)
 {
-    decoders[decoderId].texture = texturePointer;
-    return decoders[decoderId].started;
+    char info[512];
+    narrow(textureInfo, info, sizeof info);
+    pthread_mutex_lock(&lock);
+    decoder *d = &decoders[decoderId];
+    d->texture = texturePointer;
+    d->textureWidth = json_int(info, "\"width\":");
+    d->textureHeight = json_int(info, "\"height\":");
+    d->fresh = d->picture != NULL;
+    pthread_mutex_unlock(&lock);
+    return d->started;
+}
+
+/* decodes what the packet completes; keeps the last picture and returns 1 when its size is new */
+static int decode(decoder *d)
+{
+    int resized = 0;
+    if (avcodec_send_packet(d->codec, d->packet) < 0) return 0;
+    while (avcodec_receive_frame(d->codec, d->frame) == 0)
+    {
+        AVFrame *f = d->frame;
+        if (f->width != d->width || f->height != d->height)
+        {
+            free(d->picture);
+            d->picture = malloc((size_t)f->width * f->height * 4);
+            d->width = f->width;
+            d->height = f->height;
+            resized = 1;
+        }
+        d->scaler = sws_getCachedContext(d->scaler, f->width, f->height, f->format, f->width, f->height, AV_PIX_FMT_BGRA, SWS_POINT, NULL, NULL, NULL);
+        int stride = f->width * 4;
+        if (d->picture && d->scaler && sws_scale(d->scaler, (const uint8_t *const *)f->data, f->linesize, 0, f->height, &d->picture, &stride) > 0)
+            d->fresh = 1;
+        av_frame_unref(f);
+    }
+    return resized;
 }
 
 int H264Decoder_commitFrame(uint8_t decoderId, uint8_t *srcbuf, uint32_t rawbytessize, uint32_t offset, uint32_t length, uint32_t pts)
 {
-    if (!decoders[decoderId].started || !srcbuf || (uint64_t)offset + length > rawbytessize) return 0;
-    const uint8_t *p = srcbuf + offset;
-    for (uint32_t i = 0; i + 3 < length; i++)
+    decoder *d = &decoders[decoderId];
+    pthread_mutex_lock(&lock);
+    int ok = d->started && srcbuf && (uint64_t)offset + length <= rawbytessize && av_new_packet(d->packet, (int)length) == 0;
+    int resized = 0;
+    if (ok)
     {
-        if (p[i] != 0 || p[i + 1] != 0 || p[i + 2] != 1) continue;
-        uint32_t start = i + 3, end = start;
-        while (end + 2 < length && !(p[end] == 0 && p[end + 1] == 0 && (p[end + 2] == 1 || p[end + 2] == 0))) end++;
-        if (end + 2 >= length) end = length;
-        int width, height;
-        if ((p[start] & 0x1F) == 7 && parse_sps(p + start, end - start, &width, &height))
-            report_size(decoderId, width, height);
-        i = end - 1;
+        memcpy(d->packet->data, srcbuf + offset, length);
+        d->packet->pts = pts;
+        resized = decode(d);
+        av_packet_unref(d->packet);
     }
-    return 1;
+    format_callback callback = d->callback;
+    char text[128];
+    int n = snprintf(text, sizeof text, "{\"width\":%d,\"height\":%d,\"format\":0}", d->width, d->height);
+    pthread_mutex_unlock(&lock);
+    if (resized && callback)
+    {
+        uint16_t msg[128];
+        for (int i = 0; i <= n; i++) msg[i] = (uint8_t)text[i];
+        uint8_t id = decoderId;
+        callback(&id, msg);
+    }
+    return ok;
 }
 
+/* writes each decoder's new picture into its texture, the picture's top row as the texture's last */
 static void on_render_event(int eventId)
 {
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < 256; i++)
+    {
+        decoder *d = &decoders[i];
+        if (!d->fresh || !d->texture || d->textureWidth != d->width || d->textureHeight != d->height) continue;
+        size_t row = (size_t)d->width * 4;
+        for (int y = 0; y < d->height; y++)
+            memcpy(d->texture + (size_t)(d->height - 1 - y) * row, d->picture + (size_t)y * row, row);
+        d->fresh = 0;
+    }
+    pthread_mutex_unlock(&lock);
 }
 
 void *H264Decoder_nativeRenderEventFunc(void)
