@@ -147,12 +147,13 @@ int H264Decoder_commitFrame(uint8_t decoderId, uint8_t *srcbuf, uint32_t rawbyte
         av_packet_unref(d->packet);
     }
     format_callback callback = d->callback;
-    char text[128];
-    int n = snprintf(text, sizeof text, "{\"width\":%d,\"height\":%d,\"format\":0}", d->width, d->height);
+    int width = d->width, height = d->height;
     pthread_mutex_unlock(&lock);
     if (resized && callback)
     {
+        char text[128];
         uint16_t msg[128];
+        int n = snprintf(text, sizeof text, "{\"width\":%d,\"height\":%d,\"format\":0}", width, height);
         for (int i = 0; i <= n; i++) msg[i] = (uint8_t)text[i];
         uint8_t id = decoderId;
         callback(&id, msg);
