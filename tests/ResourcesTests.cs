@@ -88,6 +88,9 @@ namespace ET
             Assert.Contains("not cached", Assert.Throws<Exception>(() => Resources.UnloadScene(name)).Message);
             Assert.True(Wait(Resources.LoadSceneAsync(name, LoadSceneMode.Additive)).Result.Scene.isLoaded);
             Wait(Resources.UnloadScene(name));
+            // A scene unloaded before its load has finished is not loaded: the unload completes at once.
+            Resources.LoadSceneAsyncOperation(name + "b", LoadSceneMode.Additive);
+            Wait(Resources.UnloadScene(name + "b"));
             Wait(Resources.UnloadScene("demo"));
         }
 
@@ -172,6 +175,21 @@ namespace ET
                 read.EndInit();
                 Assert.Equal(bundles.Values.Sum(b => b.Length), read.TotalSize);
                 Game.Scene.GetComponent<BundleDownloaderComponent>().Awake();
+
+                // A listed bundle whose file is missing fails every waiting caller; once it is there it loads.
+                File.Delete(Path.Combine(folder, main));
+                ETTask m1 = Resources.LoadOneBundleAsync(main), m2 = Resources.LoadOneBundleAsync(main);
+                Assert.Contains("request error", Assert.ThrowsAny<Exception>(() => Wait(m2)).Message);
+                Assert.Contains("request error", Assert.ThrowsAny<Exception>(() => Wait(m1)).Message);
+                File.WriteAllBytes(Path.Combine(folder, main), bundles[main]);
+                Wait(Resources.LoadOneBundleAsync(main));
+                Resources.UnloadBundle(main);
+                // Data that fails the CRC given with the download yields no bundle.
+                using (var www = Game.Scene.CreateWithParent<UnityWebRequestAssetBundleAsync>())
+                {
+                    Wait(www.DownloadAsync(new Uri(Path.Combine(folder, dep)).AbsoluteUri, default, System.IO.Hashing.Crc32.HashToUInt32(bundles[dep]) ^ 1));
+                    Assert.Null(UnityEngine.Networking.DownloadHandlerAssetBundle.GetContent(www.Request));
+                }
 
                 ETTask a = Resources.LoadOneBundleAsync(dep), b = Resources.LoadOneBundleAsync(dep);
                 Wait(a);

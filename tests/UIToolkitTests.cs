@@ -45,10 +45,12 @@ namespace ET
             string Shown() => string.Concat(all.Select(u => u.GameObject.activeSelf ? "1" : "0"));
             try
             {
+                // A camera-space canvas stands in front of its camera, away from the world origin.
+                UIRoot.Instance.transform.position = new Vector3(0, 0, 100);
                 ui.Add(a, UIParentType.Feature); ui.Add(b, UIParentType.Feature); ui.Add(c, UIParentType.System);
                 var (rt, layer) = ((RectTransform)a.GameObject.transform, ui.UIParents[UIParentType.Feature]);
                 Assert.True(ui.Get("TestA") == a && ui.ContainUI("TestB") && ui.Get("nope") == null && !ui.ContainUI("nope") && a.Parent == ui);
-                Assert.Equal(("TestA", ui.UICamera, layer, layer.rect), (a.GameObject.name, a.GameObject.GetComponent<Canvas>().worldCamera, rt.parent, rt.rect));
+                Assert.Equal(("TestA", ui.UICamera, layer, layer.rect, layer.position), (a.GameObject.name, a.GameObject.GetComponent<Canvas>().worldCamera, rt.parent, rt.rect, rt.position));
 
                 ui.HideAllUI();
                 Assert.Equal("0010", Shown());
@@ -71,6 +73,7 @@ namespace ET
             }
             finally
             {
+                UIRoot.Instance.transform.position = Vector3.zero;
                 foreach (string name in new[] { "TestA", "TestB", "TestC" }) ui.Remove(name);
                 ui.ShowUI(UIType.UIDraw);
             }
@@ -101,8 +104,9 @@ namespace ET
                 Assert.Equal(1920f / 1080f, ResolutionUtility.Aspect_Target);
                 Screen.SetResolution(1080, 1920, true); Station.Frames(1);
                 Assert.Equal((0.316, 0.342, 0f, 1f), (Math.Round(camera.rect.height, 3), Math.Round(camera.rect.y, 3), camera.rect.x, camera.rect.width));
-                root.WorldToUI(camera, new Vector3(0, 0.5f * half, 10), out ui);
-                Assert.Equal(0.25f * 1080 * (1080f / 1920) / ResolutionUtility.Aspect_Target, ui.y, 3);
+                // On a screen narrower than the target the canvas grows taller: 1920 wide, 1920 * 1920 / 1080 high.
+                root.WorldToUI(root.UICamera, new Vector3(0, 0.5f * half, 10), out ui);
+                Assert.Equal(0.25f * 1920 * 1920 / 1080, ui.y, 1);
                 Screen.SetResolution(1920, 1080, true); Station.Frames(1);
                 Assert.Equal(new Rect(0, 0, 1, 1), camera.rect);
             }

@@ -68,8 +68,13 @@ namespace UnityEngine
 
         private AssetBundle(Object[] assets, bool scenes) { this.assets = assets; this.isStreamedSceneAssetBundle = scenes; }
 
-        public static AssetBundle LoadFromMemory(byte[] binary)
+        public static AssetBundle LoadFromMemory(byte[] binary, uint crc = 0)
         {
+            if (crc != 0 && System.IO.Hashing.Crc32.HashToUInt32(binary) != crc)
+            {
+                Debug.LogError($"CRC Mismatch. Provided {crc}, calculated {System.IO.Hashing.Crc32.HashToUInt32(binary)} from data. Will not load AssetBundle");
+                return null;
+            }
             using var zip = new ZipArchive(new MemoryStream(binary));
             var entries = zip.Entries.Where(e => e.Length > 0 || e.Name.Length > 0).ToArray();
             bool scenes = entries.Length > 0 && entries.All(e => e.Name.EndsWith(".unity"));

@@ -54,7 +54,6 @@ namespace UnityEngine.Networking
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private volatile bool done;
         private long contentLength, received;
-        internal Task task;
 
         public string url { get; set; }
         public string method { get; set; }
@@ -111,7 +110,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            this.task = Task.Run(this.Run);
+            Task.Run(this.Run);
             return new UnityWebRequestAsyncOperation(this);
         }
 
@@ -207,7 +206,7 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestAssetBundle
     {
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc) =>
-            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAssetBundle() };
+            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAssetBundle { crc = crc } };
     }
 
     public class UploadHandler
@@ -234,14 +233,15 @@ namespace UnityEngine.Networking
     public class DownloadHandlerAssetBundle : DownloadHandler
     {
         private AssetBundle assetBundle;
+        internal uint crc;
 
-        /// <summary>The bundle of a finished request (waits for one still running); null when it failed.</summary>
+        /// <summary>The bundle of a finished request; null when it failed or its data fails a non-zero CRC.</summary>
         public static AssetBundle GetContent(UnityWebRequest www)
         {
-            www.task?.Wait();
+            if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
             var handler = (DownloadHandlerAssetBundle)www.downloadHandler;
             if (handler.data == null) return null;
-            return handler.assetBundle ??= AssetBundle.LoadFromMemory(handler.data);
+            return handler.assetBundle ??= AssetBundle.LoadFromMemory(handler.data, handler.crc);
         }
     }
 

@@ -185,6 +185,10 @@ namespace ET
 			using (var www = Game.Scene.CreateWithParent<UnityWebRequestAssetBundleAsync>())
 			{
 				www.DownloadAsync(bundleInfo.GetPath(), bundleInfo.GetHash128(), bundleInfo.GetCRC());
+				// The request runs off the main thread; the content is read once it is done.
+				while (!www.Request.isDone)
+				{
+				}
 				assetBundle = DownloadHandlerAssetBundle.GetContent(www.Request);
 			}
 			if (assetBundle == null)
@@ -245,14 +249,29 @@ namespace ET
             this.bundleLoadings[assetBundleName] = new List<ETTask>();
 
             AssetBundle assetBundle = null;
-			using (var www = Game.Scene.CreateWithParent<UnityWebRequestAssetBundleAsync>())
+			try
 			{
-				await www.DownloadAsync(bundleInfo.GetPath(), bundleInfo.GetHash128(), bundleInfo.GetCRC());
-				assetBundle = DownloadHandlerAssetBundle.GetContent(www.Request);
+				using (var www = Game.Scene.CreateWithParent<UnityWebRequestAssetBundleAsync>())
+				{
+					await www.DownloadAsync(bundleInfo.GetPath(), bundleInfo.GetHash128(), bundleInfo.GetCRC());
+					assetBundle = DownloadHandlerAssetBundle.GetContent(www.Request);
+				}
+				if (assetBundle == null)
+				{
+					throw new Exception("assets bundle not found: " + assetBundleName);
+				}
 			}
-			if (assetBundle == null)
+			catch (Exception e)
 			{
-				throw new Exception("assets bundle not found: " + assetBundleName);
+				// A failed download fails its waiters too and leaves no pending list, so a later
+				// call loads afresh.
+				List<ETTask> waiters = this.bundleLoadings[assetBundleName];
+				this.bundleLoadings.Remove(assetBundleName);
+				foreach (ETTask waiter in waiters)
+				{
+					waiter.SetException(e);
+				}
+				throw;
 			}
 			if (!assetBundle.isStreamedSceneAssetBundle)
 			{
@@ -411,7 +430,7 @@ namespace ET
 			Debug.Log("開始更新資源.");
 
 			// autoReleaseHandle is false so the handle stays valid while its status is polled
-			// below.
+			// below; it is released at the end.
 			AsyncOperationHandle downloadHandle = Addressables.DownloadDependenciesAsync("remoteAsset", false);
 
 			// With nothing to download this returns at once. Otherwise progress is reported once
@@ -426,6 +445,7 @@ namespace ET
 				}
 				Debug.Log("更新資源完成.");
 			}
+			Addressables.Release(downloadHandle);
 		}
 
 		/// <summary>
@@ -550,6 +570,10 @@ namespace ET
 				{
 					tcs.TrySetResult(async);
 				}
+				else
+				{
+					tcs.SetException(new Exception($"LoadAsyncByType(assetName:{assetName}) failed!"));
+				}
 			};
 
 			return await tcs;
@@ -577,6 +601,12 @@ namespace ET
 				if (async.Status == AsyncOperationStatus.Succeeded)
 				{
 					tcs.TrySetResult(async);
+				}
+				else
+				{
+					// A failed load is not kept, so the name can be loaded again.
+					sceneCache.Remove(sceneName);
+					tcs.SetException(new Exception($"LoadSceneAsync(sceneName:{sceneName}) failed!"));
 				}
 			};
 
@@ -674,7 +704,7 @@ namespace ET
 			if (!instance.Scene.isLoaded)
 			{
 				Debug.LogWarning("Scene is not load.");
-
+				tcs.SetResult();
 				return tcs;
 			}
 			Addressables.UnloadSceneAsync(instance, true).Completed += async =>
@@ -682,6 +712,10 @@ namespace ET
 				if (async.Status == AsyncOperationStatus.Succeeded)
 				{
 					tcs.TrySetResult();
+				}
+				else
+				{
+					tcs.SetException(new Exception($"UnloadScene(sceneName:{sceneName}) failed!"));
 				}
 			};
 

@@ -46,7 +46,7 @@ namespace ET
             rectTransform.anchorMax = Vector2.one;
             rectTransform.sizeDelta = Vector2.zero;
 
-            ui.GameObject.transform.position = Vector3.zero;
+            ui.GameObject.transform.localPosition = Vector3.zero;
             ui.GameObject.transform.rotation = Quaternion.identity;
             ui.GameObject.transform.localScale = Vector3.one;
         }

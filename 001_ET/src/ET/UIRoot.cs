@@ -88,12 +88,12 @@ namespace ET
             float scaleHeight = 1f;
 
             float aspect = (float)Screen.width / (float)Screen.height;
-            // A screen narrower than the target aspect shrinks the height; a wider one stretches
+            // A screen narrower than the target aspect stretches the height; a wider one stretches
             // the width.
             if (aspect < ResolutionUtility.Aspect_Target)
             {
                 scaleWidth = 1f;
-                scaleHeight = aspect / ResolutionUtility.Aspect_Target;
+                scaleHeight = ResolutionUtility.Aspect_Target / aspect;
             }
             else
             {

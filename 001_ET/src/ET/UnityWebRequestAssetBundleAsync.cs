@@ -102,7 +102,7 @@ namespace ET
 			this.tcs = ETTask.Create(true);
 			// Spaces are escaped so the path is a valid URL.
 			url = url.Replace(" ", "%20");
-			this.Request = UnityWebRequestAssetBundle.GetAssetBundle(url, hash, 0);
+			this.Request = UnityWebRequestAssetBundle.GetAssetBundle(url, hash, crc);
 			this.Request.SendWebRequest();
 			return this.tcs;
 		}
