@@ -12,7 +12,7 @@
 #include <libavcodec/avcodec.h>
 #include <libswscale/swscale.h>
 
-typedef void (*format_callback)(uint8_t *decoderId, const uint16_t *msg);
+typedef void (*format_callback)(uint8_t decoderId, const uint16_t *msg);
 
 typedef struct
 {
@@ -155,8 +155,7 @@ int H264Decoder_commitFrame(uint8_t decoderId, uint8_t *srcbuf, uint32_t rawbyte
         uint16_t msg[128];
         int n = snprintf(text, sizeof text, "{\"width\":%d,\"height\":%d,\"format\":0}", width, height);
         for (int i = 0; i <= n; i++) msg[i] = (uint8_t)text[i];
-        uint8_t id = decoderId;
-        callback(&id, msg);
+        callback(decoderId, msg);
     }
     return ok;
 }

@@ -66,7 +66,7 @@ namespace Evvelor.H264DecoderLib
         /// <param name="decoderId">The decoder id received on creation.</param>
         /// <param name="msg">The received message.</param>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        public delegate void StreamFormatChangedCallback(ref byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg);
+        public delegate void StreamFormatChangedCallback(byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg);
 
         /// <summary>
         /// Function declaration for native H264Decoder OnStreamFormatChanged Callback.<para/>
@@ -201,7 +201,7 @@ namespace Evvelor.H264DecoderLib
         /// </summary>
         /// <param name="m_decoderId">The decoder id that has received the message.</param>
         /// <param name="msg">The received message.</param>
-        internal void FormatChangedNotify(ref byte m_decoderId, string msg)
+        internal void FormatChangedNotify(byte m_decoderId, string msg)
         {
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
                 Debug.Log("Format change message received! " + msg);
@@ -294,9 +294,9 @@ namespace Evvelor.H264DecoderLib
         /// <param name="msg">the incoming message.</param>
         [AOT.MonoPInvokeCallbackAttribute(typeof(StreamFormatChangedCallback))]
         internal static void InternalCallbackDelegate(
-            ref byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg)
+            byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg)
         {
-            InternalCallbackHelper.Instance.m_callbackDictionary[decoderId].Invoke(ref decoderId, msg);
+            InternalCallbackHelper.Instance.m_callbackDictionary[decoderId].Invoke(decoderId, msg);
         }
 
         /// <summary>
