@@ -151,27 +151,50 @@ namespace ET
             renderer.sharedMaterial = new Material((Shader)null);
             var video = new H264Decoder(0, renderer, out _);
             var audio = new AACDecoder(0, out _);
+            // another pair of decoders comes and goes: the first pair keeps its format callbacks
+            new H264Decoder(1, renderer, out _).Dispose();
+            new AACDecoder(1, out _).Dispose();
             var bridge = new H264AACBridge(true);
             bridge.StartBridge(video, audio);
+            var audioQueue = (System.Collections.ICollection)Field(bridge, "m_audioPackets");
+            // the raw clip: SEI, SPS, PPS, then the frames (90 kHz), the first a key frame; each ADTS frame (1024 samples, 44.1 kHz) has a 7-byte header
+            void Receive(H264AACBridge b)
+            {
+                b.Received_SPS_PPS(Nal(h264, 1), Nal(h264, 2), 3600);
+                for (int i = 3; i < 15; i++) b.Received_NALs(new List<byte[]> { Nal(h264, i) }, (uint)(3600 * i));
+                for (int i = 0; i < 20; i++) b.Received_AAC("AAC-hbr", new List<byte[]> { aac.RetrieveADTS(i, out _)[7..] }, 2, 4, 1, (uint)(1024 * i + 1));
+            }
             string log = Logged(() =>
             {
-                // the raw clip: SEI, SPS, PPS, then the frames; each ADTS frame has a 7-byte header
-                bridge.Received_SPS_PPS(Nal(h264, 1), Nal(h264, 2), 3600);
-                for (int i = 3; i < 15; i++) bridge.Received_NALs(new List<byte[]> { Nal(h264, i) }, (uint)(3600 * i));
-                for (int i = 0; i < 12; i++) bridge.Received_AAC("AAC-hbr", new List<byte[]> { aac.RetrieveADTS(i, out _)[7..] }, 2, 4, 1, (uint)(1024 * i + 1));
+                Receive(bridge);
                 for (int i = 0; i < 5; i++) bridge.FixedTimeUpdate(i);
                 Station.Frames(3);
                 Assert.Null(renderer.material.mainTexture);
 
                 bridge.Received_RTCMTime(true, 0, 1, DateTime.UtcNow);
                 bridge.Received_RTCMTime(false, 0, 1, DateTime.UtcNow);
-                // the sync drops the first frame after it: the picture comes from the next key frame, NAL unit 10
-                for (int i = 5; i < 14; i++) bridge.FixedTimeUpdate(i);
+                // the first frame after the sync point, the key frame NAL unit 3, follows SPS and PPS
+                bridge.FixedTimeUpdate(5);
+                bridge.FixedTimeUpdate(5.05);
                 Assert.True(Station.RunUntil(() => renderer.material.mainTexture != null));
+                // audio goes at its RTP clock, the sample rate: a group every 1024 / 44100 s, 9 more by 5.25 s
+                int queued = audioQueue.Count;
+                for (int ms = 51; ms <= 250; ms++) bridge.FixedTimeUpdate(5 + ms / 1000.0);
+                Assert.Equal(queued - 9, audioQueue.Count);
             });
             Assert.Equal((320, 240), (renderer.material.mainTexture.width, renderer.material.mainTexture.height));
             Assert.Contains("AACDecoder: Format change message received! {\"sampleRate\":44100,\"channels\":1", log);
             bridge.StopBridge();
+
+            // without an audio decoder (the default) the video plays on
+            var silent = new H264AACBridge(true);
+            silent.StartBridge(video);
+            Receive(silent);
+            silent.Received_RTCMTime(true, 0, 1, DateTime.UtcNow);
+            silent.Received_RTCMTime(false, 0, 1, DateTime.UtcNow);
+            for (int i = 0; i < 3; i++) silent.FixedTimeUpdate(i);
+            Assert.Equal(3600u * 4, Field(silent, "m_lastVideoPacketSent"));
+            silent.StopBridge();
             video.Dispose();
             audio.Dispose();
         }

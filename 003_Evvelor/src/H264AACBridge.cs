@@ -95,6 +95,8 @@ namespace Evvelor
         internal double m_vidInterval = -1.0;
         internal double m_audInterval = -1.0;
 
+        internal static readonly double[] m_aacSampleRates = { 96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350 }; // by sampling frequency index: the RTP clock of AAC
+
         internal void VideoEnqueue(VideoPacket pkt)
         {
             if (m_videoTss == null)
@@ -117,7 +119,7 @@ namespace Evvelor
             m_videoPackets.Enqueue(pkt);
         }
 
-        internal void AudioEnqueue(AudioPacketGroup pkt)
+        internal void AudioEnqueue(AudioPacketGroup pkt, UInt32 FrequencyIndex)
         {
             if (m_audioTss == null)
             {
@@ -131,7 +133,7 @@ namespace Evvelor
                 UInt32 r = m_audioTss.Dequeue();
 
                 UInt32 tdiff = (id - r);
-                double nfpi = 500000.0 / tdiff;
+                double nfpi = 10.0 * (FrequencyIndex < m_aacSampleRates.Length ? m_aacSampleRates[FrequencyIndex] : 50000.0) / tdiff;
                 this.m_audInterval = 1.0/nfpi;
 
             }
@@ -465,7 +467,7 @@ namespace Evvelor
 
             UInt32 audioRTPTimeStamp = rtp_timestamp;
 
-            if (m_buffering)
+            if (m_buffering && m_aacdecoder != null)
             {
                 AudioPacketGroup group = new AudioPacketGroup(aac_units.Count ,audioRTPTimeStamp);
 
@@ -483,7 +485,7 @@ namespace Evvelor
                     group.packets.Add(adtsPackage);
                 }
 
-                AudioEnqueue(group);
+                AudioEnqueue(group, FrequencyIndex);
 
             }
             else
@@ -658,12 +660,13 @@ namespace Evvelor
                         }
                         else if (p.ts > this.m_videoSync.rtptimestamp)
                         {
+                            newqueue.Enqueue(p);
                             break;
                         }
 
                     }
 
-                    int v1 = this.m_videoPackets.Count;
+                    int v1 = this.m_videoPackets.Count + newqueue.Count;
 
                     while (m_videoPackets.Count > 0)
                     {

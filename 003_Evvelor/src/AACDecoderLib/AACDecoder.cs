@@ -201,7 +201,7 @@ namespace Evvelor.AACDecoderLib
             }
 
             this.m_callback = null;
-            InternalCallbackHelper.Instance.Reset();
+            InternalCallbackHelper.Instance.m_callbackDictionary.Remove(this.m_decoderId);
 
         }
         

@@ -283,8 +283,8 @@ namespace Evvelor.H264DecoderLib
                 }
             }
             m_callback = null;
-            /* unregister all callbacks from the Singleton helper instance */
-            H264Decoder.InternalCallbackHelper.Instance.Reset();
+            /* unregister this decoder's callback from the Singleton helper instance */
+            H264Decoder.InternalCallbackHelper.Instance.m_callbackDictionary.Remove(this.m_decoderId);
         }
 
         /// <summary>
