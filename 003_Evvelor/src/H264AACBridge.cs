@@ -161,6 +161,8 @@ namespace Evvelor
 
         public void Dispose()
         {
+            m_h264Writer?.Close();
+            m_aacWriter?.Close();
             m_aacdecoder = null;
             m_h264decoder = null;
         }
@@ -268,7 +270,7 @@ namespace Evvelor
             {
                 byte[] startBytes = new byte[4] { 0, 0, 0, 1 };
 
-                VideoPacket nal_unit_out = new VideoPacket(3*startBytes.Length+sps.Length+pps.Length, pts, false);
+                VideoPacket nal_unit_out = new VideoPacket(2*startBytes.Length+sps.Length+pps.Length, pts, false);
                 
                 int idx = 0;
 
@@ -548,6 +550,7 @@ namespace Evvelor
             {
                 try
                 {
+                    m_h264Writer?.Close();
                     m_h264Writer = new BinaryWriter(File.Create(h264file));
                 }
                 catch
@@ -560,6 +563,7 @@ namespace Evvelor
             {
                 try
                 {
+                    m_aacWriter?.Close();
                     m_aacWriter = new BinaryWriter(File.Create(aacfile));
                 }
                 catch
@@ -679,12 +683,13 @@ namespace Evvelor
                     
                     while (m_audioPackets.Count > 0)
                     {
-                        AudioPacketGroup p = m_audioPackets.Dequeue();
+                        AudioPacketGroup p = m_audioPackets.Peek();
 
                         if (p.ts > this.m_audioSync.rtptimestamp)
                         {
                             break;
                         }
+                        m_audioPackets.Dequeue();
                     }
 
                     int a1 = m_audioPackets.Count;
@@ -717,10 +722,14 @@ namespace Evvelor
                             this.m_lastVideoPacketSent = nal_packet.ts;
 
                             m_h264decoder.GetInputBuffer(out inputArray, out inputArraySize);
-                            if (inputArraySize > 0 && (long)inputArraySize > nal_packet.data.Length)
+                            if (inputArraySize > 0 && (long)inputArraySize >= nal_packet.data.Length)
                             {
                                 NativeArray<byte>.Copy(nal_packet.data, 0, inputArray, 0, nal_packet.data.Length);
                                 m_h264decoder.CommitFrame(0, (UInt32)nal_packet.data.Length, nal_packet.ts);
+                            }
+                            else
+                            {
+                                Debug.LogWarning("BUFFER OVERRUN! FRAMES LOST!");
                             }
 
                         }

@@ -187,6 +187,7 @@ namespace Evvelor.H264DecoderLib
                 {
                     /* sprite swapping glitches - camera will be blank until the next decoder frame gets committed - just a 1 frame peek though, might be a blip */
                     m_spriterenderer.enabled = false;
+                    GameObject.DestroyImmediate(m_spriterenderer.sprite);
                     m_spriterenderer.sprite = null;
                     m_spriterenderer.sprite = Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), Vector2.one * 0.5f, 1.0f);
                     m_spriterenderer.enabled = true;
@@ -383,6 +384,7 @@ namespace Evvelor.H264DecoderLib
             }
             if (this.m_spriteholder != null && this.m_spriterenderer != null)
             {
+                GameObject.DestroyImmediate(this.m_spriterenderer.sprite);
                 this.m_spriterenderer.sprite = null;
                 this.m_spriterenderer.enabled = false;
             }
