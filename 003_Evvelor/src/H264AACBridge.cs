@@ -95,6 +95,8 @@ namespace Evvelor
         internal double m_vidInterval = -1.0;
         internal double m_audInterval = -1.0;
 
+        internal static readonly double[] m_aacSampleRates = { 96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350 }; // by sampling frequency index: the RTP clock of AAC
+
         internal void VideoEnqueue(VideoPacket pkt)
         {
             if (m_videoTss == null)
@@ -117,7 +119,7 @@ namespace Evvelor
             m_videoPackets.Enqueue(pkt);
         }
 
-        internal void AudioEnqueue(AudioPacketGroup pkt)
+        internal void AudioEnqueue(AudioPacketGroup pkt, UInt32 FrequencyIndex)
         {
             if (m_audioTss == null)
             {
@@ -131,7 +133,7 @@ namespace Evvelor
                 UInt32 r = m_audioTss.Dequeue();
 
                 UInt32 tdiff = (id - r);
-                double nfpi = 500000.0 / tdiff;
+                double nfpi = 10.0 * (FrequencyIndex < m_aacSampleRates.Length ? m_aacSampleRates[FrequencyIndex] : 50000.0) / tdiff;
                 this.m_audInterval = 1.0/nfpi;
 
             }
@@ -159,6 +161,8 @@ namespace Evvelor
 
         public void Dispose()
         {
+            m_h264Writer?.Close();
+            m_aacWriter?.Close();
             m_aacdecoder = null;
             m_h264decoder = null;
         }
@@ -266,7 +270,7 @@ namespace Evvelor
             {
                 byte[] startBytes = new byte[4] { 0, 0, 0, 1 };
 
-                VideoPacket nal_unit_out = new VideoPacket(3*startBytes.Length+sps.Length+pps.Length, pts, false);
+                VideoPacket nal_unit_out = new VideoPacket(2*startBytes.Length+sps.Length+pps.Length, pts, false);
                 
                 int idx = 0;
 
@@ -465,7 +469,7 @@ namespace Evvelor
 
             UInt32 audioRTPTimeStamp = rtp_timestamp;
 
-            if (m_buffering)
+            if (m_buffering && m_aacdecoder != null)
             {
                 AudioPacketGroup group = new AudioPacketGroup(aac_units.Count ,audioRTPTimeStamp);
 
@@ -483,7 +487,7 @@ namespace Evvelor
                     group.packets.Add(adtsPackage);
                 }
 
-                AudioEnqueue(group);
+                AudioEnqueue(group, FrequencyIndex);
 
             }
             else
@@ -546,6 +550,7 @@ namespace Evvelor
             {
                 try
                 {
+                    m_h264Writer?.Close();
                     m_h264Writer = new BinaryWriter(File.Create(h264file));
                 }
                 catch
@@ -558,6 +563,7 @@ namespace Evvelor
             {
                 try
                 {
+                    m_aacWriter?.Close();
                     m_aacWriter = new BinaryWriter(File.Create(aacfile));
                 }
                 catch
@@ -658,12 +664,13 @@ namespace Evvelor
                         }
                         else if (p.ts > this.m_videoSync.rtptimestamp)
                         {
+                            newqueue.Enqueue(p);
                             break;
                         }
 
                     }
 
-                    int v1 = this.m_videoPackets.Count;
+                    int v1 = this.m_videoPackets.Count + newqueue.Count;
 
                     while (m_videoPackets.Count > 0)
                     {
@@ -676,12 +683,13 @@ namespace Evvelor
                     
                     while (m_audioPackets.Count > 0)
                     {
-                        AudioPacketGroup p = m_audioPackets.Dequeue();
+                        AudioPacketGroup p = m_audioPackets.Peek();
 
                         if (p.ts > this.m_audioSync.rtptimestamp)
                         {
                             break;
                         }
+                        m_audioPackets.Dequeue();
                     }
 
                     int a1 = m_audioPackets.Count;
@@ -714,10 +722,14 @@ namespace Evvelor
                             this.m_lastVideoPacketSent = nal_packet.ts;
 
                             m_h264decoder.GetInputBuffer(out inputArray, out inputArraySize);
-                            if (inputArraySize > 0 && (long)inputArraySize > nal_packet.data.Length)
+                            if (inputArraySize > 0 && (long)inputArraySize >= nal_packet.data.Length)
                             {
                                 NativeArray<byte>.Copy(nal_packet.data, 0, inputArray, 0, nal_packet.data.Length);
                                 m_h264decoder.CommitFrame(0, (UInt32)nal_packet.data.Length, nal_packet.ts);
+                            }
+                            else
+                            {
+                                Debug.LogWarning("BUFFER OVERRUN! FRAMES LOST!");
                             }
 
                         }

@@ -66,7 +66,7 @@ namespace Evvelor.H264DecoderLib
         /// <param name="decoderId">The decoder id received on creation.</param>
         /// <param name="msg">The received message.</param>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        public delegate void StreamFormatChangedCallback(ref byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg);
+        public delegate void StreamFormatChangedCallback(byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg);
 
         /// <summary>
         /// Function declaration for native H264Decoder OnStreamFormatChanged Callback.<para/>
@@ -187,6 +187,7 @@ namespace Evvelor.H264DecoderLib
                 {
                     /* sprite swapping glitches - camera will be blank until the next decoder frame gets committed - just a 1 frame peek though, might be a blip */
                     m_spriterenderer.enabled = false;
+                    GameObject.DestroyImmediate(m_spriterenderer.sprite);
                     m_spriterenderer.sprite = null;
                     m_spriterenderer.sprite = Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), Vector2.one * 0.5f, 1.0f);
                     m_spriterenderer.enabled = true;
@@ -201,7 +202,7 @@ namespace Evvelor.H264DecoderLib
         /// </summary>
         /// <param name="m_decoderId">The decoder id that has received the message.</param>
         /// <param name="msg">The received message.</param>
-        internal void FormatChangedNotify(ref byte m_decoderId, string msg)
+        internal void FormatChangedNotify(byte m_decoderId, string msg)
         {
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
                 Debug.Log("Format change message received! " + msg);
@@ -283,8 +284,8 @@ namespace Evvelor.H264DecoderLib
                 }
             }
             m_callback = null;
-            /* unregister all callbacks from the Singleton helper instance */
-            H264Decoder.InternalCallbackHelper.Instance.Reset();
+            /* unregister this decoder's callback from the Singleton helper instance */
+            H264Decoder.InternalCallbackHelper.Instance.m_callbackDictionary.Remove(this.m_decoderId);
         }
 
         /// <summary>
@@ -294,9 +295,9 @@ namespace Evvelor.H264DecoderLib
         /// <param name="msg">the incoming message.</param>
         [AOT.MonoPInvokeCallbackAttribute(typeof(StreamFormatChangedCallback))]
         internal static void InternalCallbackDelegate(
-            ref byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg)
+            byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string msg)
         {
-            InternalCallbackHelper.Instance.m_callbackDictionary[decoderId].Invoke(ref decoderId, msg);
+            InternalCallbackHelper.Instance.m_callbackDictionary[decoderId].Invoke(decoderId, msg);
         }
 
         /// <summary>
@@ -383,6 +384,7 @@ namespace Evvelor.H264DecoderLib
             }
             if (this.m_spriteholder != null && this.m_spriterenderer != null)
             {
+                GameObject.DestroyImmediate(this.m_spriterenderer.sprite);
                 this.m_spriterenderer.sprite = null;
                 this.m_spriterenderer.enabled = false;
             }
