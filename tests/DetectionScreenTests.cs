@@ -62,6 +62,7 @@ namespace ET
                 Assert.Contains(text, screen);
             }
 
+            using (var gone = new TcpClient("127.0.0.1", 12503)) gone.GetStream().Write(Frame(Lists), 0, 10); // a client gone mid-packet
             SendResult(48, 36, "{'Tracking_List_FireFighter':[{'ID':5,'FF_Number':'FF-030','FF_Name':'王'}],'Tracking_List_Other':[]}");
             Assert.True(Shows("image 48x36"));
             screen = Device.Screen();

@@ -48,6 +48,7 @@ namespace ET
         private const int MaxQueueSize = 100;
         
         private TcpListener _tcpListener;
+        private TcpClient _tcpClient;
         private UdpClient _udpClient;
         private IPEndPoint _udpRemote;
         private Thread _receiveThread;
@@ -74,11 +75,12 @@ namespace ET
         
         public void Destroy()
         {
-            // The flag is cleared before the listener stops, so the SocketException from the
-            // blocked AcceptTcpClient is not logged as an error.
+            // The flag is cleared before the listener and the connection close, so the exception
+            // from the blocked AcceptTcpClient or Read is not logged as an error.
             _isRunning = false;
             _tcpListener?.Stop();
             _tcpListener = null;
+            _tcpClient?.Close();
             
             if (_udpClient != null)
             {
@@ -124,9 +126,6 @@ namespace ET
         
         private void ReceiveTcpData()
         {
-            // One decoder serves every connection, so bytes left undecoded when a client
-            // disconnects stay in it for the next client.
-            var decoder = new PacketDecoder();
             string json = null;
             
             while (_isRunning)
@@ -135,9 +134,12 @@ namespace ET
                 {
                     // Clients are served one at a time; the next Accept happens only after this
                     // one closes its stream.
-                    using (TcpClient client = _tcpListener.AcceptTcpClient())
+                    using (TcpClient client = _tcpClient = _tcpListener.AcceptTcpClient())
                     using (NetworkStream stream = client.GetStream())
                     {
+                        // Each connection gets its own decoder, so bytes a client left undecoded
+                        // never reach the next one.
+                        var decoder = new PacketDecoder();
                         byte[] buffer = new byte[4096];
                         int bytesRead;
                          
@@ -177,7 +179,10 @@ namespace ET
                 {
                     // Any other error, such as bad JSON, closes the current connection through
                     // using, and the loop goes back to accepting.
-                    Debug.LogError($"接收錯誤: {e.Message}");
+                    if (_isRunning)
+                    {
+                        Debug.LogError($"接收錯誤: {e.Message}");
+                    }
                 }
             }
         }
