@@ -70,7 +70,9 @@ namespace ET
             var texture = new Texture2D(3, 2, TextureFormat.ARGB32, false) { name = "probe" };
             byte[] red = { 255, 255, 0, 0 }, blue = { 255, 0, 0, 255 };
             texture.LoadRawTextureData(new[] { red, red, red, red, blue, blue }.SelectMany(p => p).ToArray());
+            ulong textures = Texture.nonStreamingTextureCount;
             Run(http.Inference(12, "classification", 2, job.Data.JobId, texture));
+            Assert.Equal(textures, Texture.nonStreamingTextureCount);
             Assert.True(inference.Result);
             Assert.Equal($"model 12 (classification), job {first + 1}: probe.png 3x2, mean RGBA 170,0,85,255", inference.Message);
         }

@@ -181,6 +181,7 @@ namespace ET
                 var readable = ConvertToReadable(texture);
 
                 var imgBytesPng = readable.EncodeToPNG();
+                UnityEngine.Object.Destroy(readable);
                 // The server receives the image under the form field "files", named after the
                 // texture with ".png" added.
                 form.Add(new MultipartFormFileSection("files", imgBytesPng, texture.name + ".png", "image/png"));

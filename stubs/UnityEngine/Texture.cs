@@ -2,6 +2,7 @@
 // GL.IssuePluginEvent: pixels live in pinned managed memory, rows bottom-up as in Unity; SkiaSharp
 // decodes and encodes images.
 using System;
+using System.Threading;
 using SkiaSharp;
 
 namespace UnityEngine
@@ -16,6 +17,10 @@ namespace UnityEngine
     {
         internal byte[] pixels;
         internal TextureFormat format = TextureFormat.RGBA32;
+        internal static long count;
+
+        /// <summary>The Texture2D objects made and not yet destroyed.</summary>
+        public static ulong nonStreamingTextureCount => (ulong)Interlocked.Read(ref count);
 
         public int width { get; private set; }
         public int height { get; private set; }
@@ -58,6 +63,13 @@ namespace UnityEngine
         {
             this.format = textureFormat;
             this.Allocate(width, height);
+            Interlocked.Increment(ref count);
+        }
+
+        internal override void DestroyNow()
+        {
+            Interlocked.Decrement(ref count);
+            base.DestroyNow();
         }
 
         /// <summary>Decodes a PNG or JPEG, resizing the texture to the image.</summary>
