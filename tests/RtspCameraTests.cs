@@ -60,7 +60,7 @@ namespace ET
         public void PlayShowsTheStreamHandsItToDetectionArchivesItAndStopsOnDestroy()
         {
             Station.Start();
-            // the main thread's context as Init sets it: under xunit's own, the test would wait for RtspVideo's endless async void poll loop
+            // the main thread's context as Init sets it: under xunit's own, the test would wait for RtspVideo's async void poll loop
             SynchronizationContext.SetSynchronizationContext(ThreadSynchronizationContext.Instance);
             using Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3") { ArgumentList = { Server(), Path.Combine(Clips, "clip.mp4") }, RedirectStandardOutput = true });
             try
@@ -101,6 +101,8 @@ namespace ET
                 Assert.True(player.IsDisposed);
                 Assert.False(((Thread)Field(client, "m_thread")).IsAlive);
                 Assert.Null(Field(client, "m_client"));
+                // the decoder polling ends with the entity: no timer wait is left behind
+                Assert.True(Station.RunUntil(() => ((System.Collections.IList)Field(TimerComponent.Instance, "waits")).Count == 0, 3));
 
                 // each run starts its archive afresh: the 1 MB written before is gone
                 Assert.True(new FileInfo(Path.Combine(archive, "out.h264")).Length + new FileInfo(Path.Combine(archive, "out.aac")).Length < 1 << 20);

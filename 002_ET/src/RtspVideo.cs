@@ -189,12 +189,12 @@ namespace ET
         }
 
         /// <summary>
-        /// Polls the decoders once a second. The loop never exits; after Destroy the fields are
-        /// null, so both calls are skipped.
+        /// Polls the decoders once a second until the entity is destroyed; after Destroy the
+        /// fields are null, so the calls of the last round are skipped.
         /// </summary>
         private async void CallPluginAtEndOfFrames()
         {
-            while (true)
+            while (!IsDisposed)
             {
                 await TimerComponent.Instance.WaitForSecondAsync(1);
 
