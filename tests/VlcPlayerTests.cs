@@ -54,6 +54,7 @@ namespace ET
             Assert.True(player.IsDisposed);
             Assert.Null(Field(player, "_vlcMediaPlayer"));
             Assert.Null(rawImage.texture);
+            Assert.True(texture == null); // destroyed
         }
 
         [Fact]

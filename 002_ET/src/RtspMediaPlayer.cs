@@ -88,7 +88,16 @@ namespace ET
             }
             catch (Exception)
             {
+                VlcMediaPlayer brokenPlayer = _vlcMediaPlayer;
                 CreatePlayer();
+                try
+                {
+                    brokenPlayer.Dispose();
+                }
+                catch
+                {
+                    // ignored
+                }
                 isAlreadyPlaying = false;
             }
 
@@ -147,7 +156,7 @@ namespace ET
             }
 
             _thread = new Thread(SupervisePlayerState) { IsBackground = true };
-            _thread.Start();
+            _thread.Start(_vlcMediaPlayer);
         }
 
         private void CreateTexture()
@@ -235,6 +244,7 @@ namespace ET
 
             if (_texture != null)
             {
+                UnityEngine.Object.Destroy(_texture);
                 _texture = null;
 
                 if (_rawImage != null)
@@ -242,11 +252,13 @@ namespace ET
             }
         }
 
-        private void SupervisePlayerState()
+        private void SupervisePlayerState(object player)
         {
-            while (_vlcMediaPlayer is not null && !_isDestroyed)
+            // Each thread watches the player it was started for and ends once that player is
+            // replaced or released.
+            while (_vlcMediaPlayer == player && !_isDestroyed)
             {
-                libvlc_state_t state = _vlcMediaPlayer.State;
+                libvlc_state_t state = ((VlcMediaPlayer)player).State;
                 if (state != _currentState)
                 {
                     _previousState = _currentState;
