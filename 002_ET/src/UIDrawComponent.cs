@@ -214,6 +214,8 @@ namespace ET
             _otherPool = null;
             _detectInPool = null;
             _detectOutPool = null;
+            UnityEngine.Object.Destroy(_customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial);
+            UnityEngine.Object.Destroy(_texture);
             
             ConfigManager.OnConfigLoaded -= OnConfigLoaded;
         }
@@ -351,8 +353,8 @@ namespace ET
                 var rc = _detectInPool.Get().GetComponent<ReferenceCollector>();
                 rc.Get<TextMeshProUGUI>("Text_Member").text = $"{i + 1}.{data.FF_Number}";
                 rc.Get<TextMeshProUGUI>("Text_Name").text = $"{data.FF_Name} {data.Count}次";
-                rc.Get<TextMeshProUGUI>("Text_TimerSum").text = $"累積:{TimeSpan.FromSeconds(data.Timer_Sum):mm\\:ss}";
-                rc.Get<TextMeshProUGUI>("Text_Timer").text = data.Alert ? $"計時:<color=red>{TimeSpan.FromSeconds(data.Timer):mm\\:ss}</color>" : $"計時:{TimeSpan.FromSeconds(data.Timer):mm\\:ss}";
+                rc.Get<TextMeshProUGUI>("Text_TimerSum").text = $"累積:{(int)data.Timer_Sum / 60:00}:{(int)data.Timer_Sum % 60:00}";
+                rc.Get<TextMeshProUGUI>("Text_Timer").text = data.Alert ? $"計時:<color=red>{(int)data.Timer / 60:00}:{(int)data.Timer % 60:00}</color>" : $"計時:{(int)data.Timer / 60:00}:{(int)data.Timer % 60:00}";
             }
 
             //顯示偵測退出
@@ -540,8 +542,8 @@ namespace ET
             _isSettingDetectAreaWidth = true;
             _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_ShowRects", 1);
             _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_ShowDCArrow", 1);
-            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectAHeightPx", string.IsNullOrEmpty(_zoneInAInputField.text) ? 0 : int.Parse(_zoneInAInputField.text));
-            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectBHeightPx", string.IsNullOrEmpty(_zoneInBInputField.text) ? 0 : int.Parse(_zoneInBInputField.text));
+            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectAHeightPx", int.TryParse(_zoneInAInputField.text, out int inA) ? inA : 0);
+            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectBHeightPx", int.TryParse(_zoneInBInputField.text, out int inB) ? inB : 0);
             _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetVector("_A", new Vector4(_pixelCachePositionA.x, _pixelCachePositionA.y, 0, 0));
             _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetVector("_B", new Vector4(_pixelCachePositionB.x, _pixelCachePositionB.y, 0, 0));
             _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetVector("_C", new Vector4(_pixelCachePositionC.x, _pixelCachePositionC.y, 0, 0));
@@ -549,7 +551,7 @@ namespace ET
 
         private void BtnClick_ConfirmDetectAreaWidth()
         {
-            if (string.IsNullOrEmpty(_zoneInAInputField.text) || string.IsNullOrEmpty(_zoneInBInputField.text) || string.IsNullOrEmpty(_zoneOutAInputField.text) || string.IsNullOrEmpty(_zoneOutBInputField.text))
+            if (!int.TryParse(_zoneInAInputField.text, out int inA) || !int.TryParse(_zoneInBInputField.text, out int inB) || !int.TryParse(_zoneOutAInputField.text, out int outA) || !int.TryParse(_zoneOutBInputField.text, out int outB))
             {
                 //偵測區域AB點有缺
                 UIMessageBoxComponent.Instance.Show_OK("請輸入進出偵測區域的寬度");
@@ -570,14 +572,14 @@ namespace ET
             _controlData["In_Zone_AB_Width"] = new JArray
             {
                 //偵測區域寬度AB，方便伺服器做後續運算
-                int.Parse(_zoneInAInputField.text),
-                int.Parse(_zoneInBInputField.text)
+                inA,
+                inB
             };
             _controlData["Out_Zone_AB_Width"] = new JArray
             {
                 //偵測區域寬度AB，方便伺服器做後續運算
-                int.Parse(_zoneOutAInputField.text),
-                int.Parse(_zoneOutBInputField.text)
+                outA,
+                outB
             };
             _socketComponent.SendUdpPacketAsync(_controlData);
             _controlData.Remove("In_Zone_AB_Width");
@@ -586,12 +588,12 @@ namespace ET
 
         private void ZoneInAInputFieldValueChanged(string value)
         {
-            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectAHeightPx", string.IsNullOrEmpty(value) ? 0 : int.Parse(value));
+            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectAHeightPx", int.TryParse(value, out int heightPx) ? heightPx : 0);
         }
 
         private void ZoneInBInputFieldValueChanged(string value)
         {
-            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectBHeightPx", string.IsNullOrEmpty(value) ? 0 : int.Parse(value));
+            _customLineProjectionOverlayDtoCPerpendicularWithRectsMaterial.SetFloat("_RectBHeightPx", int.TryParse(value, out int heightPx) ? heightPx : 0);
         }
 
         private void ZoneOutAInputFieldValueChanged(string value)
