@@ -119,7 +119,8 @@ static int decode(decoder *d)
         if (f->width != d->width || f->height != d->height)
         {
             free(d->picture);
-            d->picture = malloc((size_t)f->width * f->height * 4);
+            /* libswscale's vector code may write up to a vector of pixels past a row's end */
+            d->picture = malloc((size_t)f->width * f->height * 4 + 64 * 4);
             d->width = f->width;
             d->height = f->height;
             resized = 1;
