@@ -452,7 +452,7 @@ namespace ET
 		/// Returns (true, null) while a load for the name is pending, (false, asset) when cached,
 		/// and (false, null) otherwise.
 		/// </summary>
-		private (bool lod, UnityEngine.Object target) GetCacheAsset(string assetName)
+		private (bool isLoading, UnityEngine.Object target) GetCacheAsset(string assetName)
 		{
 			UnityEngine.Object target = null;
 				if (!this.addressResourceCache.TryGetValue(assetName, out target))
@@ -500,7 +500,7 @@ namespace ET
 				Debug.LogError(string.Format("LoadOneAsync() 找不到 BundleName! resPathType : {0}, resName : {1}", resPathType, resName));
 				return null;
 			}
-			var (lod, target) = this.GetCacheAsset(assetName);
+			var (isLoading, target) = this.GetCacheAsset(assetName);
 			if (target != null)
 			{
 				return target;
@@ -641,8 +641,8 @@ namespace ET
 				Debug.LogError(string.Format("UnloadOneAsset() 找不到 BundleName! resPathType : {0}, resName : {1}", resPathType, resName));
 				return;
 			}
-			var (lod, target) = this.GetCacheAsset(assetName);
-			if (lod)
+			var (isLoading, target) = this.GetCacheAsset(assetName);
+			if (isLoading)
 			{
 				throw new Exception("To attemp to release asset with loading!");
 			}

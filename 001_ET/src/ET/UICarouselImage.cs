@@ -18,7 +18,7 @@ namespace ET
 		[SerializeField] private float _lerpDuration = 2;
 
 
-		private bool _isMutiSprite;
+		private bool _isMultiSprite;
 		private int[] _spriteRandomIndexs;
 		private int _nowIndex;
 		private float _showTimeAfter;
@@ -37,7 +37,7 @@ namespace ET
 
 		private void InitRound()
 		{
-			this._isMutiSprite = this._sourceSprites.Length > 1;
+			this._isMultiSprite = this._sourceSprites.Length > 1;
 			this._nowIndex = 0;
 			RandomSortSpriteIndex();
 		}

@@ -13,18 +13,18 @@ namespace ET
         public override void Awake(UIComponent self)
         {
             self.UICamera = UIRoot.Instance.UICamera;
-            self.UIParents[(int)UIParentType.Feature] = UIRoot.Instance.UIParents[(int)UIParentType.Feature];
-            self.UIParents[(int)UIParentType.Teach] = UIRoot.Instance.UIParents[(int)UIParentType.Teach]; 
-            self.UIParents[(int)UIParentType.Loading] = UIRoot.Instance.UIParents[(int)UIParentType.Loading];
-            self.UIParents[(int)UIParentType.System] = UIRoot.Instance.UIParents[(int)UIParentType.System]; 
-            self.UIParents[(int)UIParentType.Debug] = UIRoot.Instance.UIParents[(int)UIParentType.Debug]; 
+            self.UIParents[UIParentType.Feature] = UIRoot.Instance.UIParents[UIParentType.Feature];
+            self.UIParents[UIParentType.Teach] = UIRoot.Instance.UIParents[UIParentType.Teach]; 
+            self.UIParents[UIParentType.Loading] = UIRoot.Instance.UIParents[UIParentType.Loading];
+            self.UIParents[UIParentType.System] = UIRoot.Instance.UIParents[UIParentType.System]; 
+            self.UIParents[UIParentType.Debug] = UIRoot.Instance.UIParents[UIParentType.Debug]; 
         }
     }
 
     public class UIComponent : Entity
     {
         public Camera UICamera;
-        public RectTransform[] UIParents = new RectTransform[(int)UIParentType.Count];
+        public RectTransform[] UIParents = new RectTransform[UIParentType.Count];
 
         public Dictionary<string, UI> uis = new Dictionary<string, UI>();
 
@@ -82,7 +82,7 @@ namespace ET
         }
 
         /// <summary>
-        /// Only screens directly under the UIBase layer are hidden; other layers keep their state.
+        /// Only screens directly under the Feature layer are hidden; other layers keep their state.
         /// </summary>
         public void HideAllUI()
         {
@@ -90,15 +90,15 @@ namespace ET
             foreach (KeyValuePair<string, UI> ui in uis)
             {
                 // Index -1 means the parent is not one of the layers, and the screen is skipped.
-                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+                var uiParentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
 
-                var uiParentType = (int)UIParentType.Feature;
-                if (uiPatentIndex < 0)
+                var uiParentType = UIParentType.Feature;
+                if (uiParentIndex < 0)
                 {
                     continue;
                 }
-                else if (uiPatentIndex == uiParentType)
+                else if (uiParentIndex == uiParentType)
                 {
                     ui.Value.GameObject.SetActive(false);
                 }
@@ -127,21 +127,21 @@ namespace ET
         }
 
         /// <summary>
-        /// Within the UIBase layer, activates the named screen and hides the rest.
+        /// Within the Feature layer, activates the named screen and hides the rest.
         /// </summary>
         public void HideAllUIExceptFor(string name)
         {
 
             foreach (KeyValuePair<string, UI> ui in uis)
             {
-                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+                var uiParentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
-                var uiParentType = (int)UIParentType.Feature;
-                if (uiPatentIndex < 0)
+                var uiParentType = UIParentType.Feature;
+                if (uiParentIndex < 0)
                 {
                     continue;
                 }
-                else if (uiPatentIndex == uiParentType)
+                else if (uiParentIndex == uiParentType)
                 {
                     ui.Value.GameObject.SetActive(ui.Key == name);
                 }
@@ -150,20 +150,20 @@ namespace ET
         }
 
         /// <summary>
-        /// Within the UIBase layer, shows every screen except the named one, which is hidden.
+        /// Within the Feature layer, shows every screen except the named one, which is hidden.
         /// </summary>
         public void ShowAllUIExceptFor(string name)
         {
             foreach (KeyValuePair<string, UI> ui in uis)
             {
-                var uiPatentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
+                var uiParentIndex = System.Array.IndexOf(UIParents, (RectTransform)ui.Value.GameObject.transform.parent);
 
-                var uiParentType = (int)UIParentType.Feature;
-                if (uiPatentIndex < 0)
+                var uiParentType = UIParentType.Feature;
+                if (uiParentIndex < 0)
                 {
                     continue;
                 }
-                else if (uiPatentIndex == uiParentType)
+                else if (uiParentIndex == uiParentType)
                 {
                     ui.Value.GameObject.SetActive(ui.Key != name);
                 }

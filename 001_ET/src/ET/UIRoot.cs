@@ -76,11 +76,11 @@ namespace ET
         /// <summary>
         /// 世界坐标转换UI坐标
         /// </summary>
-        public float WorldToUI(Camera mainCameram, Vector3 worldPosition, out Vector3 uiPosition)
+        public float WorldToUI(Camera mainCamera, Vector3 worldPosition, out Vector3 uiPosition)
         {
             // The z of the viewport point is the distance along the camera's view axis; a negative
             // value means the point is behind the camera.
-            var viewport = mainCameram.WorldToViewportPoint(worldPosition);
+            var viewport = mainCamera.WorldToViewportPoint(worldPosition);
             // Moves the origin to the screen centre, giving a range of -0.5 to 0.5.
             viewport.x -= 0.5f;
             viewport.y -= 0.5f;
