@@ -10,10 +10,10 @@ namespace ET
 		{
 			try
 			{
-				// Type 2 resolves through ResourcesPath_Config. A loaded asset that is not a
+				// The Config type resolves through ResourcesPath_Config. A loaded asset that is not a
 				// GameObject gives null here. Any failure is rethrown with the key, keeping the
 				// original as the inner exception.
-				GameObject asset = (await Game.Scene.GetComponent<ResourcesComponent>().LoadAssetAsync(2, resName)) as GameObject;
+				GameObject asset = (await Game.Scene.GetComponent<ResourcesComponent>().LoadAssetAsync(ResourcesPathType.Config, resName)) as GameObject;
 				return GameObjectHelper.Get<TextAsset>(asset, key).text;
 			}
 			catch (Exception e)

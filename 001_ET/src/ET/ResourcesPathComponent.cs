@@ -39,31 +39,31 @@ namespace ET
 			// Types 3, 4, 7 and 9 map to null, so lookups for them return an empty string.
 			this.resPathDict = new Dictionary<int, ResourcesPathBase>() {
                 //資源類型_起始場景 = 0
-                {0, new ResourcesPath_First() },
+                {ResourcesPathType.First, new ResourcesPath_First() },
                 //資源類型_代碼 = 1
-                {1, new ResourcesPath_Code() },
+                {ResourcesPathType.Code, new ResourcesPath_Code() },
                 //資源類型_設置 = 2
-                {2, new ResourcesPath_Config() },
+                {ResourcesPathType.Config, new ResourcesPath_Config() },
                 //資源類型_Unit = 3
                 {3, null },
                 //資源類型_UnitConfig = 4
                 {4, null },
                 //資源類型_UI = 5
-                {5, new ResourcesPath_UI() },
+                {ResourcesPathType.UI, new ResourcesPath_UI() },
                 //資源類型_Avatar = 6
-                {6, new ResourcesPath_Avatar() },
+                {ResourcesPathType.Avatar, new ResourcesPath_Avatar() },
                 //資源類型_CardImage = 7
                 {7, null },
                 //資源類型_DynamicObject = 8
-                {8, new ResourcesPath_DynamicObj() },
+                {ResourcesPathType.DynamicObj, new ResourcesPath_DynamicObj() },
                 //資源類型_VFX = 9
                 {9, null },
                 //資源類型_Music = 10
-                {10, new ResourcesPath_Music() },
+                {ResourcesPathType.Music, new ResourcesPath_Music() },
 			    //資源類型_Image = 11
-			    {11, new ResourcesPath_Image() },
+			    {ResourcesPathType.Image, new ResourcesPath_Image() },
 			    //資源類型_Scene = 12
-			    {12, new ResourcesPath_Scene() },
+			    {ResourcesPathType.Scene, new ResourcesPath_Scene() },
 			};
 		}
 

@@ -4,7 +4,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 6; }
+            get { return ResourcesPathType.Avatar; }
         }
 
         public override string GetAssetName(string resName)

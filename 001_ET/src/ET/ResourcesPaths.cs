@@ -4,7 +4,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 0; }
+            get { return ResourcesPathType.First; }
         }
 
         public override string GetAssetName(string resName)
@@ -27,7 +27,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 1; }
+            get { return ResourcesPathType.Code; }
         }
 
         public override string GetAssetName(string resName)
@@ -50,7 +50,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 2; }
+            get { return ResourcesPathType.Config; }
         }
 
         public override string GetAssetName(string resName)
@@ -73,7 +73,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 5; }
+            get { return ResourcesPathType.UI; }
         }
 
         public override string GetAssetName(string resName)
@@ -96,7 +96,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 8; }
+            get { return ResourcesPathType.DynamicObj; }
         }
 
         public override string GetAssetName(string resName)
@@ -119,7 +119,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 10; }
+            get { return ResourcesPathType.Music; }
         }
 
         public override string GetAssetName(string resName)
@@ -142,7 +142,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 11; }
+            get { return ResourcesPathType.Image; }
         }
 
         public override string GetAssetName(string resName)
@@ -165,7 +165,7 @@ namespace ET
     {
         public override int Type
         {
-            get { return 12; }
+            get { return ResourcesPathType.Scene; }
         }
 
         public override string GetAssetName(string resName)
