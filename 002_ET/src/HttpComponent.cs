@@ -31,7 +31,7 @@ namespace ET
     /// </summary>
     public class HttpComponent: Entity
     {
-        //constant variables
+        //server urls
         private static string ServerUrl => ConfigManager.LoadOrCreate().serverUrl;
 
         /// <summary>
@@ -150,10 +150,10 @@ namespace ET
                     Debug.Log("RegisterJob Success: " + response);
                     try
                     {
-                        var projectData = JsonHelper.Deserialize<RegisterJobResponse>(response);
-                        if (projectData != null)
+                        var jobData = JsonHelper.Deserialize<RegisterJobResponse>(response);
+                        if (jobData != null)
                         {
-                            OnRegisterJob?.Invoke(projectData);
+                            OnRegisterJob?.Invoke(jobData);
                         }
                     }
                     catch (Exception e)

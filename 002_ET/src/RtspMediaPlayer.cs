@@ -30,7 +30,7 @@ namespace ET
         private VlcMediaPlayer _vlcMediaPlayer;
 
         private Thread _thread;
-        private readonly ConcurrentQueue<libvlc_state_t> _resultQueue = new();
+        private readonly ConcurrentQueue<libvlc_state_t> _stateQueue = new();
 
 
         public void Awake(string url, RawImage rawImage, bool useObjectPool)
@@ -56,7 +56,7 @@ namespace ET
         {
             UpdateTexture();
 
-            if (_resultQueue.TryDequeue(out libvlc_state_t state) && state == libvlc_state_t.libvlc_Playing)
+            if (_stateQueue.TryDequeue(out libvlc_state_t state) && state == libvlc_state_t.libvlc_Playing)
             {
                 Game.Scene.GetComponent<DetectionComponent>().SendDetectionRequest(_texture);
             }
@@ -264,7 +264,7 @@ namespace ET
                     _previousState = _currentState;
                     _currentState = state;
 
-                    _resultQueue.Enqueue(state);
+                    _stateQueue.Enqueue(state);
                 }
             }
         }

@@ -44,7 +44,7 @@ namespace ET
     public class SocketComponent : Entity
     {
         private const int TcpPort = 12503;
-        private const int UcpPort = 12603;
+        private const int UdpPort = 12603;
         private const int MaxQueueSize = 100;
         
         private TcpListener _tcpListener;
@@ -60,7 +60,7 @@ namespace ET
         public void Awake()
         {
             InitializeTcpSocket();
-            InitializeUcpSocket();
+            InitializeUdpSocket();
         }
 
         public void Update()
@@ -113,12 +113,12 @@ namespace ET
             Debug.Log($"started on tcp port {TcpPort}");
         }
 
-        private void InitializeUcpSocket()
+        private void InitializeUdpSocket()
         {
             var config = ConfigManager.LoadOrCreate();
             _udpClient = new UdpClient();
             // 改用動態綁定端口
-            _udpRemote = new IPEndPoint(IPAddress.Parse(config.remoteUdpHostName), UcpPort);
+            _udpRemote = new IPEndPoint(IPAddress.Parse(config.remoteUdpHostName), UdpPort);
             // Not connected: on a connected socket, a packet that finds no listener makes the next send fail.
 
             Debug.Log("initialized udp");

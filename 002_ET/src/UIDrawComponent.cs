@@ -26,7 +26,7 @@ namespace ET
 
         private Texture2D      _texture;
         private RawImage       _rawImage;
-        private GameObject     _waringFrame;
+        private GameObject     _warningFrame;
         private UIObjectPool   _boxPool;
         private UIObjectPool   _fireFighterPool;
         private UIObjectPool   _otherPool;
@@ -98,7 +98,7 @@ namespace ET
 
             var rc_groupOther = rc.Get<ReferenceCollector>("Group_Other");
             var groupOther = rc_groupOther.Get<GameObject>("Member");
-            _waringFrame = rc_groupOther.Get<GameObject>("WaringFrame");
+            _warningFrame = rc_groupOther.Get<GameObject>("WaringFrame");
             _otherPool = new UIObjectPool(groupOther, groupOther.transform.parent);
 
             var rc_groupDetectIn = rc.Get<ReferenceCollector>("Group_DetectIn");
@@ -344,7 +344,7 @@ namespace ET
                 listText.text = $"{i + 1}.ID.{data.ID}";
             }
 
-            _waringFrame.SetActive(response.Tracking_List_Other is { Count: > 0 });
+            _warningFrame.SetActive(response.Tracking_List_Other is { Count: > 0 });
 
             //顯示偵測進入
             for (int i = 0; i < response.Record_List_Detect_In?.Count; i++)
