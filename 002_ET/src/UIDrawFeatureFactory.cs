@@ -11,7 +11,7 @@ namespace ET
                 ResourcesComponent resourcesComponent = Game.Scene.GetComponent<ResourcesComponent>();
 
                 await resourcesComponent.LoadBundleAsync(AssetBundleHelper.StringToAB("UIDraw"));
-                GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(5, "UIDraw") as GameObject;
+                GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(ResourcesPathType.UI, "UIDraw") as GameObject;
                 GameObject go = UnityEngine.Object.Instantiate(bundleGameObject);
                 UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UIDraw", go);
                 ui.AddComponent<UIDrawComponent>();
@@ -29,7 +29,7 @@ namespace ET
         public static void Remove()
         {
             Game.Scene.GetComponent<UIComponent>().Remove("UIDraw");
-            Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(5, "UIDraw");
+            Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(ResourcesPathType.UI, "UIDraw");
         }
     }
 }

@@ -11,7 +11,7 @@ namespace ET
 			{
 				ResourcesComponent resourcesComponent = Game.Scene.GetComponent<ResourcesComponent>();
 				await resourcesComponent.LoadBundleAsync(AssetBundleHelper.StringToAB("UILoadingShort"));
-				GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(5, "UILoadingShort") as GameObject;
+				GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(ResourcesPathType.UI, "UILoadingShort") as GameObject;
 				GameObject go = UnityEngine.Object.Instantiate(bundleGameObject);
 								
 				UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UILoadingShort", go);
@@ -29,7 +29,7 @@ namespace ET
 		public static void Remove()
 		{
 			Game.Scene.GetComponent<UIComponent>().Remove("UILoadingShort");
-			Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(5, "UILoadingShort");
+			Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(ResourcesPathType.UI, "UILoadingShort");
 		}
 	}
 }

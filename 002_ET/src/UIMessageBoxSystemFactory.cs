@@ -11,7 +11,7 @@ namespace ET
 			{
 				ResourcesComponent resourcesComponent = Game.Scene.GetComponent<ResourcesComponent>();
 				await resourcesComponent.LoadBundleAsync(AssetBundleHelper.StringToAB("UIMessageBox"));
-				GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(5, "UIMessageBox") as GameObject;
+				GameObject bundleGameObject = await resourcesComponent.LoadAssetAsync(ResourcesPathType.UI, "UIMessageBox") as GameObject;
 				GameObject go = UnityEngine.Object.Instantiate(bundleGameObject);
 				
 				UI ui = EntityFactory.Create<UI, string, UnityEngine.GameObject>(Game.Scene, "UIMessageBox", go);
@@ -29,7 +29,7 @@ namespace ET
 		public static void Remove()
 		{
 			Game.Scene.GetComponent<UIComponent>().Remove("UIMessageBox");
-			Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(5, "UIMessageBox");
+			Game.Scene.GetComponent<ResourcesComponent>().UnloadBundle(ResourcesPathType.UI, "UIMessageBox");
 		}
 	}
 }
