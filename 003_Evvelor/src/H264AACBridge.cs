@@ -800,8 +800,6 @@ namespace Evvelor
                         if (hasFrame)
                         {
                             NativeArray<byte>.Copy(nal, inputArray, nal.Length);
-                            byte bt = inputArray[offset];
-
                             m_h264decoder.CommitFrame(0, (UInt32)nal.Length, this.m_video_pts);
 
                         }

@@ -39,21 +39,21 @@ namespace Evvelor.AACDecoderLib
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public delegate void StreamFormatChangedCallback(ref byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] String msg);
 
-        const string exlibn = "aacdecoder";
+        const string NativeLibraryName = "aacdecoder";
         
-         [DllImport(exlibn, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_start")]
+         [DllImport(NativeLibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_start")]
         internal extern static bool AACDecoder_startImpl(byte decoderId);
 
-        [DllImport(exlibn, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_registerCallback")]
+        [DllImport(NativeLibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_registerCallback")]
         internal extern static bool AACDecoder_registerCallbackImpl(byte decoderId, [MarshalAs(UnmanagedType.FunctionPtr)]StreamFormatChangedCallback callback);
 
-        [DllImport(exlibn, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_unregisterCallback")]
+        [DllImport(NativeLibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_unregisterCallback")]
         internal extern static bool AACDecoder_unregisterCallbackImpl(byte decoderId);
 
-        [DllImport(exlibn, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_commitFrame")]
+        [DllImport(NativeLibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_commitFrame")]
         internal extern static bool AACDecoder_commitFrameImpl(byte decoderId, IntPtr srcbuf, UInt32 rawbytessize, UInt32 offset, UInt32 length, UInt32 pts);
 
-        [DllImport(exlibn, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_stop")]
+        [DllImport(NativeLibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "AACDecoder_stop")]
         internal extern static void AACDecoder_stopImpl(byte decoderId);
 
 
@@ -71,7 +71,7 @@ namespace Evvelor.AACDecoderLib
 
         internal byte m_decoderId;
 
-        internal void FormatChangedNotify(ref byte m_decoderId, String msg)
+        internal void FormatChangedNotify(ref byte decoderId, String msg)
         {
             UnityMainThreadDispatcher.Instance().Enqueue(() => UnityEngine.Debug.Log("AACDecoder: Format change message received! "+msg));
         }

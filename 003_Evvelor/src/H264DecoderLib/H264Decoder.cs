@@ -72,26 +72,26 @@ namespace Evvelor.H264DecoderLib
         /// Function declaration for native H264Decoder OnStreamFormatChanged Callback.<para/>
         /// C-binary:<c>bool H264Decoder_registerCallback(uint8_t decoderId, CallbackFunc callback);</c> 
         /// </summary>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_registerCallback", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_registerCallback", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool H264Decoder_registerCallbackImpl(byte decoderId,[MarshalAs(UnmanagedType.FunctionPtr)] StreamFormatChangedCallback callback);
 
         /// <summary>
         ///  Function declaration for H264Decoder unregister callback.<para/>
         ///  C-binary: <c>bool H264Decoder_unregisterCallback(uint8_t decoderId);</c>
         /// </summary>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_unregisterCallback", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_unregisterCallback", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool H264Decoder_unregisterCallbackImpl(byte decoderId);
 
         /// <summary>
         /// The native h264 decoder library reference name
         /// </summary>
-        private const string exlibn = "h264decoder";
+        private const string NativeLibraryName = "h264decoder";
 
         /// <summary>
         /// Function declaration of H264Decoder commit frame.<para/>
         /// C-binary: <c>bool H264Decoder_commitFrame(uint8_t decoderId, uint8_t *srcbuf, uint32_t rawbytessize, uint32_t offset, uint32_t length, uint32_t pts = 0);</c>
         /// </summary>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_commitFrame", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_commitFrame", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool H264Decoder_commitFrameImpl(byte decoderId, System.IntPtr srcbuf, uint rawbytessize, uint offset, uint length, uint pts);
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace Evvelor.H264DecoderLib
         /// </summary>
         /// <param name="decoderId"></param>
         /// <returns></returns>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_start", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_start", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool H264Decoder_startImpl(byte decoderId, [MarshalAs(UnmanagedType.LPWStr)] string configString);
         
         /// <summary>
@@ -108,7 +108,7 @@ namespace Evvelor.H264DecoderLib
         /// C-binary: <c>void H264Decoder_stop(uint8_t decoderId);</c>
         /// </summary>
         /// <param name="decoderId"></param>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_stop", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_stop", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern void H264Decoder_stopImpl(byte decoderId);
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Evvelor.H264DecoderLib
         /// C-binary: <c>UnityRenderingEvent H264Decoder_nativeRenderEventFunc();</c>
         /// </summary>
         /// <returns></returns>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_nativeRenderEventFunc", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_nativeRenderEventFunc", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern System.IntPtr H264Decoder_nativeRenderEventFuncImpl();
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Evvelor.H264DecoderLib
         /// </summary>
         /// <param name="decoderId"></param>
         /// <returns></returns>
-        [DllImport(exlibn, EntryPoint = "H264Decoder_setNativeTexturePointer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeLibraryName, EntryPoint = "H264Decoder_setNativeTexturePointer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool H264Decoder_setNativeTexturePointerImpl(byte decoderId, System.IntPtr texturePointer, [MarshalAs(UnmanagedType.LPWStr)] string textureInfo);
 
         /// <summary>
@@ -200,9 +200,9 @@ namespace Evvelor.H264DecoderLib
         /// Notifier that fires when a new format message is received, resetting the texture and gathering the new texture description 
         /// which is the needed to setup the new texture to accomodate the h264 steaming video dimensions.
         /// </summary>
-        /// <param name="m_decoderId">The decoder id that has received the message.</param>
+        /// <param name="decoderId">The decoder id that has received the message.</param>
         /// <param name="msg">The received message.</param>
-        internal void FormatChangedNotify(byte m_decoderId, string msg)
+        internal void FormatChangedNotify(byte decoderId, string msg)
         {
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
                 Debug.Log("Format change message received! " + msg);
