@@ -70,9 +70,10 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc = 0)
         {
-            if (crc != 0 && System.IO.Hashing.Crc32.HashToUInt32(binary) != crc)
+            uint calculated;
+            if (crc != 0 && (calculated = System.IO.Hashing.Crc32.HashToUInt32(binary)) != crc)
             {
-                Debug.LogError($"CRC Mismatch. Provided {crc}, calculated {System.IO.Hashing.Crc32.HashToUInt32(binary)} from data. Will not load AssetBundle");
+                Debug.LogError($"CRC Mismatch. Provided {crc}, calculated {calculated} from data. Will not load AssetBundle");
                 return null;
             }
             using var zip = new ZipArchive(new MemoryStream(binary));
